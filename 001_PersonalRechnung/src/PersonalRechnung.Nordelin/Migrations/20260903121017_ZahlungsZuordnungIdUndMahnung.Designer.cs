@@ -1,0 +1,918 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using PersonalRechnung.Data;
+
+#nullable disable
+
+namespace PersonalRechnung.Migrations
+{
+    [DbContext(typeof(RechnungDbContext))]
+    [Migration("20260903121017_ZahlungsZuordnungIdUndMahnung")]
+    partial class ZahlungsZuordnungIdUndMahnung
+    {
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            modelBuilder
+                .HasAnnotation("ProductVersion", "10.0.8")
+                .HasAnnotation("Relational:MaxIdentifierLength", 128);
+
+            SqlServerModelBuilderExtensions.UseIdentityColumns(modelBuilder, 1L, 1);
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Artikel", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Beschreibung")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Bezeichnung")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Einheit")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("IstAuslaufartikel")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IstGelistet")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IstNichtLieferbar")
+                        .HasColumnType("bit");
+
+                    b.Property<int>("Kategorie")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Nummer")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<long>("Standardpreis")
+                        .HasColumnType("bigint");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("Artikel", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Kontakt", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("EigeneDatenId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Email")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("Gender")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Handy")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("KundeId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Nachname")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Rolle")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Telefon")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Vorname")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("KundeId");
+
+                    b.ToTable("Kontakte", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Konto", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Bezeichnung")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ErlaubteZahlungsarten")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("IstAktiv")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IstStandardFuerEingang")
+                        .HasColumnType("bit");
+
+                    b.Property<int>("KontoTyp")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("Bezeichnung");
+
+                    b.ToTable("Konten");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Kunde", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("AnsprechpartnerId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Kundennummer")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("AnsprechpartnerId");
+
+                    b.HasIndex("Kundennummer")
+                        .IsUnique();
+
+                    b.ToTable("Kunden", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Mahnung", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<DateOnly>("Datum")
+                        .HasColumnType("date");
+
+                    b.Property<long?>("Gebuehr")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("Notiz")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid>("RechnungId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<int>("Stufe")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Text")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("Versandart")
+                        .HasColumnType("int");
+
+                    b.Property<decimal?>("Verzugszins")
+                        .HasColumnType("decimal(18,2)");
+
+                    b.Property<long?>("VerzugszinsBetrag")
+                        .HasColumnType("bigint");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("RechnungId");
+
+                    b.ToTable("Mahnungen", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.NummernReservierung", b =>
+                {
+                    b.Property<Guid>("RechnungId")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<DateTime?>("FinalisiertAm")
+                        .HasColumnType("datetime2");
+
+                    b.Property<int>("Nummer")
+                        .HasColumnType("int");
+
+                    b.Property<DateTime>("ReserviertAm")
+                        .HasColumnType("datetime2");
+
+                    b.HasKey("RechnungId");
+
+                    b.HasIndex("Nummer")
+                        .IsUnique();
+
+                    b.ToTable("NummernReservierungen", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Position", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("ArtikelId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Bezeichnung")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Einheit")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<long>("EinzelNetto")
+                        .HasColumnType("bigint");
+
+                    b.Property<DateOnly?>("Leistungsdatum")
+                        .HasColumnType("date");
+
+                    b.Property<int>("Menge")
+                        .HasColumnType("int");
+
+                    b.Property<decimal>("RabattProzent")
+                        .HasColumnType("decimal(18,2)");
+
+                    b.Property<Guid>("RechnungId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<int>("Steuersatz")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ArtikelId");
+
+                    b.HasIndex("RechnungId");
+
+                    b.ToTable("Positionen", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Rechnung", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("AnsprechpartnerNachname")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("AnsprechpartnerVorname")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("CreatedBy")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<DateOnly>("Datum")
+                        .HasColumnType("date");
+
+                    b.Property<string>("ERechnungId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ERechnungProfil")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<DateOnly?>("Faelligkeitsdatum")
+                        .HasColumnType("date");
+
+                    b.Property<string>("FloskelAngebot")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("FloskelAuftrag")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("FloskelDanke")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("FloskelRechnung")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("IsKleinunternehmer")
+                        .HasColumnType("bit");
+
+                    b.Property<Guid>("KundeId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("KundenUstId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Kundenname")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("LfdNummer")
+                        .HasColumnType("int");
+
+                    b.Property<DateOnly?>("Lieferdatum")
+                        .HasColumnType("date");
+
+                    b.Property<bool>("Mahnstopp")
+                        .HasColumnType("bit");
+
+                    b.Property<int?>("Mahnstufe")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Notiz")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<long>("RabattGesamt")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("Rechnungsnummer")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<int>("Rechnungstyp")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Referenz")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("RowVersion")
+                        .IsConcurrencyToken()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<decimal?>("SkontoProzent")
+                        .HasColumnType("decimal(18,2)");
+
+                    b.Property<int?>("SkontoTage")
+                        .HasColumnType("int");
+
+                    b.Property<int>("Status")
+                        .HasColumnType("int");
+
+                    b.Property<int>("SteuerModusZumZeitpunkt")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Steuerhinweis")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("SteuerhinweisSnapshot")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("SteuernummerSnapshot")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<DateTime?>("UpdatedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("UpdatedBy")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("UstIdSnapshot")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("VorlageId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<int>("VorlageTyp")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Waehrung")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ZahlungsartVorschlag")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int?>("Zahlungsziel")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("KundeId");
+
+                    b.HasIndex("Rechnungsnummer")
+                        .IsUnique();
+
+                    b.ToTable("Rechnungen", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.RechnungsNummer", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<int>("Nummer")
+                        .HasColumnType("int");
+
+                    b.Property<int>("Status")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("RechnungsNummern", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Zahlung", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Absender")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<long>("Betrag")
+                        .HasColumnType("bigint");
+
+                    b.Property<DateOnly>("Datum")
+                        .HasColumnType("date");
+
+                    b.Property<Guid?>("KontoId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Notiz")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Rechnungsnummer")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Referenz")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("Zahlungsart")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("KontoId");
+
+                    b.ToTable("Zahlungen", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.ZahlungsZuordnung", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<long>("Betrag")
+                        .HasColumnType("bigint");
+
+                    b.Property<Guid?>("MahnungId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid>("RechnungId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid>("ZahlungId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("MahnungId");
+
+                    b.HasIndex("ZahlungId");
+
+                    b.HasIndex("RechnungId", "MahnungId");
+
+                    b.ToTable("ZahlungsZuordnungen", (string)null);
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Kontakt", b =>
+                {
+                    b.HasOne("PersonalRechnung.Core.Models.Kunde", "Kunde")
+                        .WithMany("Kontakte")
+                        .HasForeignKey("KundeId");
+
+                    b.Navigation("Kunde");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Konto", b =>
+                {
+                    b.OwnsOne("PersonalRechnung.Core.Models.Bankverbindung", "Bankverbindung", b1 =>
+                        {
+                            b1.Property<Guid>("KontoId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Bank")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Bic")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Iban")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Kontoinhaber")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("KontoId");
+
+                            b1.ToTable("Konten", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("KontoId");
+                        });
+
+                    b.Navigation("Bankverbindung");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Kunde", b =>
+                {
+                    b.HasOne("PersonalRechnung.Core.Models.Kontakt", "Ansprechpartner")
+                        .WithMany()
+                        .HasForeignKey("AnsprechpartnerId");
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.Bankverbindung", "Bankverbindung", b1 =>
+                        {
+                            b1.Property<Guid>("KundeId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Bank")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Bic")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Iban")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Kontoinhaber")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("KundeId");
+
+                            b1.ToTable("Kunden", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("KundeId");
+                        });
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.Adresse", "Lieferadresse", b1 =>
+                        {
+                            b1.Property<Guid>("KundeId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Hausnummer")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Land")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Ort")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Plz")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Strasse")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("KundeId");
+
+                            b1.ToTable("Kunden", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("KundeId");
+                        });
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.Adresse", "Postadresse", b1 =>
+                        {
+                            b1.Property<Guid>("KundeId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Hausnummer")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Land")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Ort")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Plz")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Strasse")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("KundeId");
+
+                            b1.ToTable("Kunden", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("KundeId");
+                        });
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.ValueObjects.Kontaktangaben", "Kontaktangaben", b1 =>
+                        {
+                            b1.Property<Guid>("KundeId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Email")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Fax")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Handy")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Telefon")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Webseite")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("KundeId");
+
+                            b1.ToTable("Kunden", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("KundeId");
+                        });
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.ValueObjects.Steuerangaben", "Steuerangaben", b1 =>
+                        {
+                            b1.Property<Guid>("KundeId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Steuernummer")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("UstId")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("KundeId");
+
+                            b1.ToTable("Kunden", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("KundeId");
+                        });
+
+                    b.Navigation("Ansprechpartner");
+
+                    b.Navigation("Bankverbindung");
+
+                    b.Navigation("Kontaktangaben");
+
+                    b.Navigation("Lieferadresse");
+
+                    b.Navigation("Postadresse")
+                        .IsRequired();
+
+                    b.Navigation("Steuerangaben");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Mahnung", b =>
+                {
+                    b.HasOne("PersonalRechnung.Core.Models.Rechnung", "Rechnung")
+                        .WithMany("Mahnungen")
+                        .HasForeignKey("RechnungId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Rechnung");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Position", b =>
+                {
+                    b.HasOne("PersonalRechnung.Core.Models.Artikel", "Artikel")
+                        .WithMany()
+                        .HasForeignKey("ArtikelId");
+
+                    b.HasOne("PersonalRechnung.Core.Models.Rechnung", "Rechnung")
+                        .WithMany("Positionen")
+                        .HasForeignKey("RechnungId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Artikel");
+
+                    b.Navigation("Rechnung");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Rechnung", b =>
+                {
+                    b.HasOne("PersonalRechnung.Core.Models.Kunde", "Kunde")
+                        .WithMany("Rechnungen")
+                        .HasForeignKey("KundeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.Bankverbindung", "Bankverbindung", b1 =>
+                        {
+                            b1.Property<Guid>("RechnungId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Bank")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Bic")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Iban")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Kontoinhaber")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("RechnungId");
+
+                            b1.ToTable("Rechnungen", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("RechnungId");
+                        });
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.Adresse", "Lieferadresse", b1 =>
+                        {
+                            b1.Property<Guid>("RechnungId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Hausnummer")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Land")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Ort")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Plz")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Strasse")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("RechnungId");
+
+                            b1.ToTable("Rechnungen", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("RechnungId");
+                        });
+
+                    b.OwnsOne("PersonalRechnung.Core.Models.Adresse", "Rechnungsadresse", b1 =>
+                        {
+                            b1.Property<Guid>("RechnungId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("Hausnummer")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Land")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Ort")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Plz")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Strasse")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("RechnungId");
+
+                            b1.ToTable("Rechnungen", (string)null);
+
+                            b1.WithOwner()
+                                .HasForeignKey("RechnungId");
+                        });
+
+                    b.Navigation("Bankverbindung")
+                        .IsRequired();
+
+                    b.Navigation("Kunde");
+
+                    b.Navigation("Lieferadresse");
+
+                    b.Navigation("Rechnungsadresse");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Zahlung", b =>
+                {
+                    b.HasOne("PersonalRechnung.Core.Models.Konto", "Konto")
+                        .WithMany("Zahlungen")
+                        .HasForeignKey("KontoId")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("Konto");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.ZahlungsZuordnung", b =>
+                {
+                    b.HasOne("PersonalRechnung.Core.Models.Mahnung", "Mahnung")
+                        .WithMany()
+                        .HasForeignKey("MahnungId")
+                        .OnDelete(DeleteBehavior.ClientCascade);
+
+                    b.HasOne("PersonalRechnung.Core.Models.Rechnung", "Rechnung")
+                        .WithMany("ZahlungsZuordnungen")
+                        .HasForeignKey("RechnungId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("PersonalRechnung.Core.Models.Zahlung", "Zahlung")
+                        .WithMany("Zuordnungen")
+                        .HasForeignKey("ZahlungId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Mahnung");
+
+                    b.Navigation("Rechnung");
+
+                    b.Navigation("Zahlung");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Konto", b =>
+                {
+                    b.Navigation("Zahlungen");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Kunde", b =>
+                {
+                    b.Navigation("Kontakte");
+
+                    b.Navigation("Rechnungen");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Rechnung", b =>
+                {
+                    b.Navigation("Mahnungen");
+
+                    b.Navigation("Positionen");
+
+                    b.Navigation("ZahlungsZuordnungen");
+                });
+
+            modelBuilder.Entity("PersonalRechnung.Core.Models.Zahlung", b =>
+                {
+                    b.Navigation("Zuordnungen");
+                });
+#pragma warning restore 612, 618
+        }
+    }
+}

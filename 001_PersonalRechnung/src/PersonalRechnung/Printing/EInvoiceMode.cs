@@ -1,0 +1,12 @@
+namespace PersonalRechnung.Printing;
+
+public enum EInvoiceMode
+{
+    None = 0,
+
+    Zugferd,
+
+    XRechnung,
+
+    NurXml
+}

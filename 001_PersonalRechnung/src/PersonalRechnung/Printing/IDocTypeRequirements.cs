@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace PersonalRechnung.Printing;
+
+public interface IDocTypeRequirements
+{
+    IReadOnlyList<string> RequiredTokens(DocumentKind kind, TaxRegime regime);
+
+    IReadOnlyList<string> OptionalTokens(DocumentKind kind, TaxRegime regime);
+}

@@ -1,0 +1,7 @@
+namespace PersonalRechnung.Printing;
+
+public enum VorlagenFormat
+{
+    Word = 0,
+    Html = 1
+}

@@ -1,0 +1,7 @@
+namespace PersonalRechnung.Services;
+
+public enum DatabaseProviderType
+{
+    SqlServer = 0,
+    Sqlite = 1
+}

@@ -1,0 +1,8 @@
+namespace PersonalRechnung.Services;
+
+public enum DirtyWahl
+{
+    Speichern = 0,
+    Verwerfen = 1,
+    Abbrechen = 2
+}

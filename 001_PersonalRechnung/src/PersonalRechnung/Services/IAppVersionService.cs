@@ -1,0 +1,6 @@
+namespace PersonalRechnung.Services;
+
+public interface IAppVersionService
+{
+    AppVersionInfo GetVersionInfo();
+}

@@ -1,0 +1,13 @@
+using CommunityToolkit.Mvvm.Input;
+using PersonalRechnung.Core.Services;
+using PersonalRechnung.Localization;
+using System.Diagnostics.CodeAnalysis;
+
+namespace PersonalRechnung.ViewModels.Controls;
+
+public class AdressenViewModel : ViewModelBase
+{
+	public AdressenViewModel()
+	{
+	}
+}

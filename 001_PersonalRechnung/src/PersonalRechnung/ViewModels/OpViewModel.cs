@@ -1,0 +1,5 @@
+namespace PersonalRechnung.ViewModels;
+
+public sealed class OpViewModel : ViewModelBase
+{
+}

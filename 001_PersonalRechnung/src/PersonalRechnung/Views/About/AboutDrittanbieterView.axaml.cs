@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PersonalRechnung.Views.About;
+
+public partial class AboutDrittanbieterView : UserControl
+{
+    public AboutDrittanbieterView()
+    {
+        InitializeComponent();
+    }
+}

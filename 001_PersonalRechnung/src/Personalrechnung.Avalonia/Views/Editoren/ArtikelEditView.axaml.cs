@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PersonalRechnung;
+
+public partial class ArtikelEditView : UserControl
+{
+    public ArtikelEditView()
+    {
+        InitializeComponent();
+    }
+}

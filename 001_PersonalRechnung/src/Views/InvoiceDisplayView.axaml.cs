@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PersonalRechnung;
+
+public partial class InvoiceDisplayView : UserControl
+{
+    public InvoiceDisplayView()
+    {
+        InitializeComponent();
+    }
+}

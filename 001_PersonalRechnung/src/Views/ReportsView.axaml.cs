@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PersonalRechnung.Views;
+
+public partial class ReportsView : UserControl
+{
+    public ReportsView()
+    {
+        InitializeComponent();
+    }
+}
