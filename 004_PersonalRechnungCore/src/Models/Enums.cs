@@ -5,6 +5,8 @@ public enum Gender
     unbekannt,
     männlich,
     weiblich,
+    Male = männlich,
+    Female = weiblich,
     sonstig
 }
 
@@ -12,15 +14,23 @@ public enum KontoTyp
 {
     Bank,
     Bar,
-    Sonstiges
+    Sonstiges,
+    Kreditkarte,
+    Girokonto = Bank,
+    AktivesBankkonto = Bank,
+    Sonstige = Sonstiges
 }
 
 public enum RechnungsStatus
 {
     Offen,
     Bezahlt,
+    Teilbezahlt = 2,
+    Ueberfaellig = 3,
     Storniert = 4,
-    InBearbeitung = 5
+    InBearbeitung = 5,
+    Entwurf = 6,
+    Gesendet = Offen
 }
 
 public enum Rechnungstyp
@@ -33,19 +43,34 @@ public enum Rechnungstyp
 public enum MahnVersandart
 {
     Druck,
-    Email
+    Email,
+    Unbekannt,
+    Unspecified = Unbekannt,
+    Noch_Nicht_Versendet = Unbekannt,
+    Normalbrief = Druck
 }
 
 public enum SteuerKategorie
 {
     Null,
     Ermaessigt,
-    Normal
+    Normal,
+    Steuerfrei = Null,
+    Ohne = Null,
+    Befreit = Null,
+    US0 = Normal,
+    US1 = Ermaessigt,
+    Ermaessigt7 = Ermaessigt,
+    ErmaessigterSteuersatz = Ermaessigt,
+    Regulaer19 = Normal,
+    Standard = Normal,
+    StandardSteuersatz = Normal
 }
 
 public enum Mahnstufe
 {
     Zahlungserinnerung,
+    Erinnerung = Zahlungserinnerung,
     Mahnung1,
     Mahnung2,
     Mahnung3
@@ -54,7 +79,8 @@ public enum Mahnstufe
 public enum MahnNebenforderungArt
 {
     Mahngebuehr,
-    Verzugszins
+    Verzugszins,
+    Verzugszinsen = Verzugszins
 }
 
 public enum OffenerPostenArt
@@ -83,5 +109,6 @@ public enum Zahlungsart
     Ueberweisung,
     Bar,
     PayPal,
-    Kreditkarte
+    Kreditkarte,
+    BarIn = Bar
 }

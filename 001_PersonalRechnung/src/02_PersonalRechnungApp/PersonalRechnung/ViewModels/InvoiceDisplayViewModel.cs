@@ -51,7 +51,7 @@ public partial class InvoiceDisplayViewModel : ViewModelBase
     [ObservableProperty]
     private ObservableCollection<InvoiceTaxGroupLine> steuergruppen = new();
 
-    public bool IsKleinunternehmer => SelectedRechnung?.Rechnungstyp == Rechnungstyp.Kleinunternehmerrechnung || (SelectedRechnung?.IsKleinunternehmer ?? false);
+    public bool IsKleinunternehmer => SelectedRechnung?.Rechnungstyp == Rechnungstyp.Kleinunternehmer || (SelectedRechnung?.IsKleinunternehmer ?? false);
     public bool ShowSteuergruppen => SelectedRechnung is not null && !IsKleinunternehmer;
     public Adresse? AktuelleAdresse => SelectedRechnung?.Rechnungsadresse ?? SelectedRechnung?.Kunde?.Postadresse;
 

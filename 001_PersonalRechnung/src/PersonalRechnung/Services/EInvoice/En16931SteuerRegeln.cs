@@ -11,7 +11,7 @@ public readonly record struct En16931SteuerZuordnung(
 public static class En16931SteuerRegeln
 {
     public static bool IstKleinunternehmer(Rechnung rechnung)
-        => rechnung.SteuerModusZumZeitpunkt == Rechnungstyp.KleinUnternehmer;
+        => rechnung.SteuerModusZumZeitpunkt == Rechnungstyp.Kleinunternehmer;
 
     public static En16931SteuerZuordnung Ermittle(SteuerKategorie kategorie, decimal prozentsatz, bool istKleinunternehmer)
     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using static PersonalRechnung.Core.TextNormierung;
+using static PersonalRechnung.Core.Stammdaten.TextNormierung;
 
 namespace PersonalRechnung.Core.Stammdaten;
 
