@@ -79,10 +79,10 @@ public sealed class StammdatenUebernahmeService
         var ort = OrtAus(basis.Rechnungsadresse);
 
         return new KundenUebernahmeVorschlag(
-            VorgeschlagenerName: basis.Kundenname ?? namen.FirstOrDefault() ?? string.Empty,
+            Name: basis.Kundenname ?? namen.FirstOrDefault() ?? string.Empty,
             Ort: ort,
-            AlleNamen: namen,
-            GruppeHatWeitereMitglieder: gruppe.Count > 1,
+            Namen: namen,
+            IstDublette: gruppe.Count > 1,
             Quellen: gruppe);
     }
 
@@ -100,10 +100,10 @@ public sealed class StammdatenUebernahmeService
             .FirstOrDefault(e => !string.IsNullOrWhiteSpace(e));
 
         return new ArtikelUebernahmeVorschlag(
-            VorgeschlageneBezeichnung: bezeichnungen.FirstOrDefault() ?? string.Empty,
+            Bezeichnung: bezeichnungen.FirstOrDefault() ?? string.Empty,
             Einheit: einheit,
-            AlleBezeichnungen: bezeichnungen,
-            GruppeHatWeitereMitglieder: gruppe.Count > 1,
+            Bezeichnungen: bezeichnungen,
+            IstDublette: gruppe.Count > 1,
             Quellen: gruppe);
     }
 

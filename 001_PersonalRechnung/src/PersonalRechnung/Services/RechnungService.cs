@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PersonalRechnung.Core;
 using PersonalRechnung.Core.Models;
-using PersonalRechnung.Core.Services;
 using PersonalRechnung.Data;
 using PersonalRechnung.Localization;
 using PersonalRechnung.Models;
