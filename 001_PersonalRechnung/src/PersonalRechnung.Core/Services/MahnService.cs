@@ -234,6 +234,7 @@ public sealed class MahnService : IMahnService
 
         var rechnung = await _db.Rechnungen
             .Include(r => r.Kunde)
+            .Include(r => r.Positionen)
             .Include(r => r.ZahlungsZuordnungen)
             .FirstOrDefaultAsync(r => r.Id == request.RechnungId, ct)
             ?? throw new InvalidOperationException(AppText.Get("Rechnung_Error_NotFound"));

@@ -42,8 +42,8 @@ public sealed class SummenWaechter : SaveChangesInterceptor
 
             var rechnung = eintrag.Entity;
 
-            // Stornierte Rechnungen werden nicht geprüft.
-            if (rechnung.Status is RechnungsStatus.Storniert)
+            // Stornierte Rechnungen und Entwürfe (Summen genullt, keine Aufschlüsselung) werden nicht geprüft.
+            if (rechnung.Status is RechnungsStatus.Storniert or RechnungsStatus.Entwurf)
             {
                 continue;
             }
