@@ -20,8 +20,8 @@ public partial class KontoEditViewModel : ViewModelBase, IEditorMitDirtyGuard
 
     public string EditorTitle =>
         IsNew
-            ? AppText.Get(nameof(AppText.Editor_Title_KontoAdd))
-            : AppText.Get(nameof(AppText.Editor_Title_KontoEdit));
+            ? AppText.Get("Editor_Title_KontoAdd")
+            : AppText.Get("Editor_Title_KontoEdit");
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
