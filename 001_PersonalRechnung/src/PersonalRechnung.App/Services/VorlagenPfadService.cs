@@ -44,7 +44,7 @@ public sealed class VorlagenPfadService : IVorlagenPfadService
     }
 
     /// <inheritdoc />
-    public async Task SetzeOrdnerAsync(string pfad, CancellationToken ct = default)
+    public async Task SetzeOrdnerAsync(string? pfad, CancellationToken ct = default)
     {
         var daten = await _storage.LoadAsync().ConfigureAwait(false);
         var normalisiert = Normalisiere(pfad);
