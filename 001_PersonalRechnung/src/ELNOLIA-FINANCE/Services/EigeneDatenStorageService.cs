@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using PersonalRechnung.Core.Models;
-using PersonalRechnung.Core.Services.Email;
 
 namespace PersonalRechnung.Services;
 

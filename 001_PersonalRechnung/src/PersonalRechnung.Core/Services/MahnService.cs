@@ -30,7 +30,7 @@ public sealed class MahnService : IMahnService
             .Include(r => r.Kunde)
             .Include(r => r.Positionen)
             .Include(r => r.ZahlungsZuordnungen)
-            .Where(r => r.Status != RechnungStatus.Bezahlt && r.Status != RechnungStatus.Storniert)
+            .Where(r => r.Status != RechnungsStatus.Bezahlt && r.Status != RechnungsStatus.Storniert)
             .Where(r => !r.Mahnstopp)
             .Where(r => r.Mahnstufe == stufe)
             .ToListAsync(ct);
@@ -86,7 +86,7 @@ public sealed class MahnService : IMahnService
             .Include(r => r.Kunde)
             .Include(r => r.Positionen)
             .Include(r => r.ZahlungsZuordnungen)
-            .Where(r => r.Status != RechnungStatus.Bezahlt && r.Status != RechnungStatus.Storniert)
+            .Where(r => r.Status != RechnungsStatus.Bezahlt && r.Status != RechnungsStatus.Storniert)
             .Where(r => !r.Mahnstopp)
             .ToListAsync(ct);
 

@@ -10,5 +10,7 @@ namespace PersonalRechnung.Migrations
     [Migration("20260503154841_InitialCreate")]
     public partial class InitialCreate : Migration
     {
+        // Nie ausgeführt: der Start legt das Schema mit EnsureCreated an (DatabaseUpgradeService).
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -43,7 +43,7 @@ namespace PersonalRechnung.Services
             {
                 var steuerregime = eigeneDaten.IstKleinunternehmer
                     ? TaxRegime.Kleinunternehmer
-                    : TaxRegime.RegulaereBesteuerung;
+                    : TaxRegime.Regelbesteuerung;
                 var felder = RechnungFieldFlattener.Flatten(rechnung, eigeneDaten,
                     zeigeFreiVermerk ? new Dictionary<string, string> { ["FreiVermerk"] = Branding.FreiVermerkText } : null);
                 var word = await _wordDokument.RenderAsync(DocumentKind.Rechnung, steuerregime, felder);

@@ -90,7 +90,7 @@ public sealed class RechnungsSaldoService : IRechnungsSaldoService
         var summe = await _db.ZahlungsZuordnungen
             .AsNoTracking()
             .Where(z => z.RechnungId == rechnungId && z.MahnungId == null)
-            .SumAsync(z => (long?)z.Betrag.Minor, ct);
+            .SumAsync(z => (long?)z.Betrag.Cents, ct);
         return new Money(summe ?? 0);
     }
 
