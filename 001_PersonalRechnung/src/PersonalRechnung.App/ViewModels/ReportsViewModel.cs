@@ -247,9 +247,9 @@ public partial class ReportsViewModel : ViewModelBase
             var bytes = result.PdfBytes;
 
             var ablage = await _dokumentArtefakte.AblegenAsync(new DokumentArtefaktAnfrage(
-                Art: DocumentKind.Bericht,
-                Unterordner: "Berichte",
-                PdfBytes: bytes), ct);
+                Typ: DocumentKind.Bericht,
+                Belegnummer: "Berichte",
+                PdfInhalt: bytes), ct);
 
             LastExportPath = ablage.PdfPfad;
             SuccessMessage = AppText.Format("Reports_Success_PdfExported", ablage.Artefakt.Dateiname);

@@ -225,9 +225,9 @@ public partial class MahnwesenViewModel : ViewModelBase
             // Zentrale Ablage (Tresor + DokumentArtefakt-Eintrag) über den IDokumentArtefaktService.
             var ablage = await _dokumentArtefakte.AblegenAsync(new DokumentArtefaktAnfrage(
                 DokumentTypen.FuerMahnstufe(SelectedMahnfall.NaechsteMahnstufe),
-                Dateiname: $"Mahnung_{SelectedMahnfall.NaechsteMahnstufe}_{fileBasis}",
-                PdfBytes: pdfBytes,
-                RechnungId: SelectedMahnfall.RechnungId), ct);
+                Belegnummer: $"Mahnung_{SelectedMahnfall.NaechsteMahnstufe}_{fileBasis}",
+                PdfInhalt: pdfBytes,
+                BelegId: SelectedMahnfall.RechnungId), ct);
 
             var tresorPfad = ablage.PdfPfad;
             var dateiname = ablage.Artefakt.Dateiname;

@@ -15,7 +15,7 @@ public interface IAusgabePfadService
     bool BasisKonfiguriert { get; }
 
     Task<string> LadeAsync(CancellationToken ct = default);
-    Task SetzeBasisOrdnerAsync(string pfad, CancellationToken ct = default);
+    Task SetzeBasisOrdnerAsync(string? pfad, CancellationToken ct = default);
 
     string OrdnerFuer(DocumentKind typ);
 

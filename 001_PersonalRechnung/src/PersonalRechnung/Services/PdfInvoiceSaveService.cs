@@ -95,13 +95,13 @@ public sealed class PdfInvoiceSaveService : IPdfInvoiceSaveService
 
         return await _artefakte.AblegenAsync(new DokumentArtefaktAnfrage(
             DocumentKind.Rechnung,
-            Kennung: rechnung.Rechnungsnummer ?? string.Empty,
-            PdfBytes: pdfBytes,
-            RechnungId: rechnung.Id,
+            Belegnummer: rechnung.Rechnungsnummer ?? string.Empty,
+            PdfInhalt: pdfBytes,
+            BelegId: rechnung.Id,
             KundeId: rechnung.KundeId,
-            KundeName: string.IsNullOrWhiteSpace(rechnung.Kundenname) ? null : rechnung.Kundenname,
-            Revisionsnotiz: erzeugtErechnung ? "ZUGFeRD 2.3 EN16931 (Comfort)" : null,
-            XmlBytes: xmlBytes), ct).ConfigureAwait(false);
+            Kundenname: string.IsNullOrWhiteSpace(rechnung.Kundenname) ? null : rechnung.Kundenname,
+            ERechnungProfil: erzeugtErechnung ? "ZUGFeRD 2.3 EN16931 (Comfort)" : null,
+            XmlInhalt: xmlBytes), ct).ConfigureAwait(false);
     }
 
     private bool ShouldGenerateZugferdSidecar()

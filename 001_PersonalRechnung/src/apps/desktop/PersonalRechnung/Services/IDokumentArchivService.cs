@@ -20,6 +20,6 @@ public sealed record DokumentArtefaktAnfrage(
 
 /// <summary>
 /// Ergebnis der Ablage: Artefaktmetadaten, der PDF-Dateipfad und das Kennzeichen
-/// <c>Wiederverwendet</c>.
+/// <c>Dedupliziert</c>.
 /// </summary>
-public sealed record DokumentAblage(DokumentArtefakt Artefakt, string PdfPfad, bool Wiederverwendet);
+public sealed record DokumentAblage(DokumentArtefakt Artefakt, string PdfPfad, bool Dedupliziert);
