@@ -1,4 +1,3 @@
-using PersonalRechnung.Core.Data.Facades;
 using PersonalRechnung.Core.Models;
 using s2industries.ZUGFeRD;
 

@@ -34,7 +34,7 @@ public static class En16931ExportVorpruefung
                 "Die Rechnung enthält keine Positionen – bitte mindestens eine Zeile hinzufügen.");
         }
 
-        if (kleinunternehmer && positionen.Any(p => p.Steuersatz != Steuersatz.Null))
+        if (kleinunternehmer && positionen.Any(p => p.Steuersatz != SteuerKategorie.Null))
         {
             fehler.Add(
                 "Kleinunternehmer-Rechnung (§19 UStG): Alle Positionen müssen 0 % (Steuerkategorie „Null“) verwenden – bitte die Steuersätze der Positionen prüfen.");
