@@ -187,7 +187,7 @@ public sealed class VelopackUpdateService : IAppUpdateService
         {
             UpdateSourceType.Github
                 when !string.IsNullOrWhiteSpace(config.Owner) && !string.IsNullOrWhiteSpace(config.Repo)
-                => new UpdateManager(new GithubSource(config.Owner, config.Repo, config.Prerelease, downloader), options),
+                => new UpdateManager(new GithubSource(sourceUrl ?? $"https://github.com/{config.Owner}/{config.Repo}", null, config.Prerelease, downloader), options),
 
             UpdateSourceType.SimpleWeb
                 when !string.IsNullOrWhiteSpace(sourceUrl)
@@ -204,11 +204,11 @@ public sealed class VelopackUpdateService : IAppUpdateService
             // GitLab/Gitea: wie GitHub über dieselben Owner/Repo-Felder.
             UpdateSourceType.Gitlab
                 when !string.IsNullOrWhiteSpace(config.Owner) && !string.IsNullOrWhiteSpace(config.Repo)
-                => new UpdateManager(new GitlabSource(config.Owner, config.Repo, config.Prerelease, downloader), options),
+                => new UpdateManager(new GitlabSource(sourceUrl ?? $"https://gitlab.com/{config.Owner}/{config.Repo}", null, config.Prerelease, downloader), options),
 
             UpdateSourceType.Gitea
                 when !string.IsNullOrWhiteSpace(config.Owner) && !string.IsNullOrWhiteSpace(config.Repo)
-                => new UpdateManager(new GiteaSource(config.Owner, config.Repo, config.Prerelease, downloader), options),
+                => new UpdateManager(new GiteaSource(sourceUrl ?? $"https://gitea.com/{config.Owner}/{config.Repo}", null, config.Prerelease, downloader), options),
 
             _ => null,
         };

@@ -123,6 +123,7 @@ public class App : Application
             _ = WarmUpDatabaseAsync();
             StartStatusCleanupWorker();
             StartMahnlaufWorker();
+            _ = viewModel.CheckForUpdatesInBackgroundAsync();
 
             var angezeigt = DateTime.Now - _startupStartedAt;
             if (angezeigt < SplashMinDisplayTime)
