@@ -154,7 +154,7 @@ public partial class KontenViewModel : ViewModelBase
     [RelayCommand]
     private void NeuesKonto()
     {
-        KontoEditor = new KontoEditViewModel(_kontoService, initial: null, async (saved, _) =>
+        KontoEditor = new KontoEditViewModel(_kontoService, konto: null, async (saved, _) =>
         {
             KontoEditor = null;
             if (!saved)

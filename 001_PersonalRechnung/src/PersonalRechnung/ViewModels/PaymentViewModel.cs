@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using PersonalRechnung.Core;
 using PersonalRechnung.Core.Models;
 using PersonalRechnung.Models;
 using PersonalRechnung.Services;

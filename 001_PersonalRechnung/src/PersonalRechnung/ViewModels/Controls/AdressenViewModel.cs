@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using PersonalRechnung.Core.Services;
 using PersonalRechnung.Localization;
 using System.Diagnostics.CodeAnalysis;
 

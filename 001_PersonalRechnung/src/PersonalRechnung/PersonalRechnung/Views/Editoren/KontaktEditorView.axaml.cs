@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PersonalRechnung.Views.Editoren;
+
+public partial class KontaktEditorView : UserControl
+{
+    public KontaktEditorView()
+    {
+        InitializeComponent();
+    }
+}

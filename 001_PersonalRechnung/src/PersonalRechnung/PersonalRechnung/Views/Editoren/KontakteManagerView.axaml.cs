@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PersonalRechnung.Views.Editoren;
+
+public partial class KontakteManagerView : UserControl
+{
+    public KontakteManagerView()
+    {
+        InitializeComponent();
+    }
+}
