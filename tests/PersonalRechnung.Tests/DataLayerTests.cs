@@ -1,5 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PersonalRechnung.Core.Models;
 using PersonalRechnung.Data;
 using PersonalRechnung.Services;
 
@@ -71,5 +73,36 @@ public sealed class DataLayerTests : IDisposable
             Assert.Contains("SteuerAufschluesselungJson", spalten);
         }
         Assert.Equal(DatabaseUpgradeKind.Aktuell, (await upgrade.UpgradeAsync()).Plan.Art);
+    }
+
+    [Fact]
+    public async Task Demo_seed_fills_customers_articles_and_invoices_that_pass_the_totals_guard()
+    {
+        // Registrierung wie in App.cs.
+        var services = new ServiceCollection();
+        services.AddSingleton<IDatabaseProviderSettingsService>(_settings);
+        services.AddSingleton(_factory);
+        services.AddTransient(sp => sp.GetRequiredService<RechnungDbContextFactory>().CreateDbContext(Array.Empty<string>()));
+        services.AddTransient<IKundenService, KundenDbService>();
+        services.AddTransient<IArtikelService, ArtikelService>();
+        services.AddTransient<IKontoService, KontoService>();
+        services.AddTransient<IRechnungService, RechnungService>();
+        services.AddTransient<IRechnungsSaldoService, RechnungsSaldoService>();
+        services.AddSingleton<EigeneDatenStorageService>();
+        services.AddTransient<IDemoDataService, DemoDataService>();
+        using var provider = services.BuildServiceProvider();
+
+        await provider.GetRequiredService<IDemoDataService>().SeedAsync();
+
+        await using var db = _factory.CreateDbContext();
+        Assert.Equal(240, await db.Kunden.CountAsync());
+        Assert.Equal(200, await db.Artikel.CountAsync());
+        var rechnungen = await db.Rechnungen.IgnoreQueryFilters().ToListAsync();
+        Assert.Equal(280, rechnungen.Count);
+        Assert.All(rechnungen.Where(r => r.Status != RechnungsStatus.Storniert),
+            r => Assert.True(r.SummeBrutto.Cents > 0, r.Rechnungsnummer));
+        // Erneut speichern: der Summen-Wächter prüft jede geänderte Rechnung.
+        rechnungen.ForEach(r => db.Entry(r).State = EntityState.Modified);
+        await db.SaveChangesAsync();
     }
 }

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using PersonalRechnung.Core;
 using PersonalRechnung.Core.Licensing;
 using PersonalRechnung.Core.Models;
+using PersonalRechnung.Core.Models.ValueObjects;
 using PersonalRechnung.Data;
 using PersonalRechnung.Printing;
 using PersonalRechnung.Services;
