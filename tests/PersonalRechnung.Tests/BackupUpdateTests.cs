@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using PersonalRechnung.Core;
 using PersonalRechnung.Core.Models;
 using PersonalRechnung.Data;
 using PersonalRechnung.Services;

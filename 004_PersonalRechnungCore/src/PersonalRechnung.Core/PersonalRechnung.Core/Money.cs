@@ -9,6 +9,7 @@ public readonly struct Money : IEquatable<Money>, IComparable<Money>, IComparabl
 {
     public long Cents { get; }
 
+    [System.Text.Json.Serialization.JsonConstructor]
     public Money(long cents)
     {
         Cents = cents;
