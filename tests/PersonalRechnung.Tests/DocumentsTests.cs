@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using PersonalRechnung.Core;
 using PersonalRechnung.Core.Licensing;
 using PersonalRechnung.Core.Models;
+using PersonalRechnung.Core.Models.ValueObjects;
 using PersonalRechnung.Data;
 using PersonalRechnung.Printing;
 using PersonalRechnung.Services;
@@ -85,7 +86,7 @@ public sealed class DocumentsTests : IDisposable
     public async Task Rechnung_PDF_speichern_legt_Datei_Archivkopie_und_Artefakt_an_und_dedupliziert()
     {
         var rechnung = await RechnungAsync();
-        var pdf = await PdfExportServiceProvider.Current!.GenerateRechnungPdfAsync(rechnung, Eigene(), false);
+        var pdf = (await new PdfInvoiceRenderService().RenderInvoicePdfAsync(rechnung, Eigene())).PdfBytes!;
         var ohneLizenz = new FeatureGate(new LicenseService(new FileLicenseStore(), new RsaLicenseValidator()));
 
         var ergebnis = await SaveService(ohneLizenz).SaveInvoicePdfAsync(rechnung, Eigene(), pdf, "Rechnung.pdf");
@@ -104,7 +105,7 @@ public sealed class DocumentsTests : IDisposable
     public async Task Rechnung_PDF_mit_E_Rechnungs_Lizenz_bettet_factur_x_xml_ein()
     {
         var rechnung = await RechnungAsync();
-        var pdf = await PdfExportServiceProvider.Current!.GenerateRechnungPdfAsync(rechnung, Eigene(), false);
+        var pdf = (await new PdfInvoiceRenderService().RenderInvoicePdfAsync(rechnung, Eigene())).PdfBytes!;
 
         var ergebnis = await SaveService(new EInvoiceLizenz()).SaveInvoicePdfAsync(rechnung, Eigene(), pdf, "Rechnung.pdf");
 

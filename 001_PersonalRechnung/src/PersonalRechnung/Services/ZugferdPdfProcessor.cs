@@ -40,7 +40,7 @@ public static class ZugferdPdfProcessor
             spezifikation.Elements.SetString("/UF", XmlDateiname);
             spezifikation.Elements.SetString("/Desc", "Rechnung (EN16931, Factur-X)");
             spezifikation.Elements.SetName("/AFRelationship", "/Alternative");
-            spezifikation.Elements.GetDictionary("/EF")?.Elements.GetDictionary("/F")?.Elements.SetName("/Subtype", "/text#2Fxml");
+            spezifikation.Elements.GetDictionary("/EF")?.Elements.GetDictionary("/F")?.Elements.SetName("/Subtype", "/text/xml");
             var af = new PdfArray(dokument);
             af.Elements.Add(spezifikation.Reference ?? (PdfItem)spezifikation);
             katalog.Elements["/AF"] = af;
