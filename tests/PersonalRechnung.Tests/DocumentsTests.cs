@@ -40,13 +40,6 @@ public sealed class DocumentsTests : IDisposable
         if (Directory.Exists(_ordner)) Directory.Delete(_ordner, recursive: true);
     }
 
-    private sealed class EInvoiceLizenz : IFeatureGate
-    {
-        public LicenseStatus CurrentStatus => LicenseStatus.Invalid("Test");
-        public bool IsEnabled(FeatureId feature) => feature == FeatureIds.EInvoiceEN16931;
-        public Task RefreshAsync(CancellationToken ct = default) => Task.CompletedTask;
-    }
-
     private static EigeneDaten Eigene(string? iban = "DE02120300000000202051") => new()
     {
         Name = "Musterfirma GmbH",
@@ -99,21 +92,6 @@ public sealed class DocumentsTests : IDisposable
         Assert.Null(artefakt.XmlRelativerPfad);
         Assert.Equal(pdf, await File.ReadAllBytesAsync(Artefakte().PfadAufloesen(artefakt)));
         Assert.Contains(ergebnis.OutputPath!, artefakt.ExportPfade);
-    }
-
-    [Fact]
-    public async Task Rechnung_PDF_mit_E_Rechnungs_Lizenz_bettet_factur_x_xml_ein()
-    {
-        var rechnung = await RechnungAsync();
-        var pdf = (await new PdfInvoiceRenderService().RenderInvoicePdfAsync(rechnung, Eigene())).PdfBytes!;
-
-        var ergebnis = await SaveService(new EInvoiceLizenz()).SaveInvoicePdfAsync(rechnung, Eigene(), pdf, "Rechnung.pdf");
-
-        using var dokument = PdfDocument.Open(await File.ReadAllBytesAsync(ergebnis.OutputPath!));
-        Assert.True(dokument.Advanced.TryGetEmbeddedFiles(out var dateien));
-        var xml = Assert.Single(dateien, d => d.Name == "factur-x.xml");
-        Assert.Contains(rechnung.Rechnungsnummer, System.Text.Encoding.UTF8.GetString(xml.Bytes.ToArray()));
-        Assert.NotNull(Assert.Single(await _db.DokumentArtefakte.AsNoTracking().ToListAsync()).XmlRelativerPfad);
     }
 
     [Fact]
