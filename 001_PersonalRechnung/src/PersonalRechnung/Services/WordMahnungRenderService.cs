@@ -50,13 +50,7 @@ public sealed class WordMahnungRenderService : IWordMahnungRenderService
                 heute, mahntext, mahnfall.OffenerBetrag, mahnfall.BisherigeMahngebuehren, mahnfall.Mahngebuehr,
                 mahnfall.VerzugszinsBetrag, mahnfall.VerzugszinsProzent, heute.AddDays(FristTage)));
 
-        var typ = mahnfall.NaechsteMahnstufe switch
-        {
-            Mahnstufe.Mahnung1 => DocumentKind.Mahnung1,
-            Mahnstufe.Mahnung2 => DocumentKind.Mahnung2,
-            Mahnstufe.Mahnung3 => DocumentKind.Mahnung3,
-            _ => DocumentKind.Zahlungserinnerung,
-        };
+        var typ = DokumentTypen.FuerMahnstufe(mahnfall.NaechsteMahnstufe);
         var regime = eigeneDaten.IstKleinunternehmer ? TaxRegime.Kleinunternehmer : TaxRegime.Regelbesteuerung;
 
         var word = await _wordDokument.RenderAsync(typ, regime, felder).ConfigureAwait(false);
