@@ -624,7 +624,7 @@ public partial class RechnungCreateViewModel : ViewModelBase
         KundeQuickCreateViewModel = new KundeEditViewModel(
             _kundenService,
             null,
-            onClose: async (saved, kunde) =>
+            closeAction: async (saved, kunde) =>
             {
                 KundeQuickCreateViewModel = null;
                 if (!saved || kunde == null)

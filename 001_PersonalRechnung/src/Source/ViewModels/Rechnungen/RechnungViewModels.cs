@@ -7,7 +7,6 @@ using PersonalRechnung.Services;
 using PersonalRechnung.Services.Features;
 using PersonalRechnung.ViewModels.Controls;
 using System.Linq;
-using PersonalRechnung.Html2Pdf.Interfaces;
 using PersonalRechnung.Localization;
 
 namespace PersonalRechnung.ViewModels;
