@@ -23,8 +23,8 @@ public partial class RechnungCreateView : UserControl
     private Control BuildArtikelnummerZelle()
     {
         var textBlock = new TextBlock();
-        textBlock.Bind(TextBlock.TextProperty, new Binding("Artikelnummer"));
-        textBlock.Bind(ToolTip.TipProperty, new Binding("ArtikelnummerTooltip"));
+        textBlock.Bind(TextBlock.TextProperty, new Binding("Nummer"));
+        textBlock.Bind(ToolTip.TipProperty, new Binding("BeschreibungKurz"));
         return textBlock;
     }
 
@@ -119,7 +119,7 @@ public partial class RechnungCreateView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0d, 0d, 8d, 0d)
         };
-        upDown.Bind(NumericUpDown.ValueProperty, new Binding("Einzelpreis")
+        upDown.Bind(NumericUpDown.ValueProperty, new Binding("EinzelNetto")
         {
             Mode = BindingMode.TwoWay,
             Converter = this.FindResource("MoneyToDecimalConverter") as IValueConverter

@@ -5,7 +5,6 @@ using PersonalRechnung.Localization;
 using Gridify;
 using PersonalRechnung.Core.Models;
 using PersonalRechnung.ViewModels;
-using Ui_Resources = PersonalRechnung.Localization.Ui_Resources;
 
 namespace PersonalRechnung;
 
