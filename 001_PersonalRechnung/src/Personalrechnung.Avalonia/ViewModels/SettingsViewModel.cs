@@ -4,7 +4,6 @@ using PersonalRechnung.Localization;
 using PersonalRechnung.Models;
 using PersonalRechnung.Services;
 using PersonalRechnung.Services.Features;
-using PersonalRechnung.Services.Updates;
 using System;
 using System.Diagnostics;
 using System.IO;
