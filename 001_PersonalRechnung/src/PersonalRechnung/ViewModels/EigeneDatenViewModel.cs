@@ -11,6 +11,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PersonalRechnung.Localization;
 using PersonalRechnung.Services;
+using PersonalRechnung.Services.Features;
 
 namespace PersonalRechnung.ViewModels;
 

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace PersonalRechnung.Views.About;
 
-public class AboutAgbView : UserControl
+public partial class AboutAgbView : UserControl
 {
     public AboutAgbView()
     {

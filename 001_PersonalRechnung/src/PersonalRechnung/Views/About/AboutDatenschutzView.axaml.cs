@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace PersonalRechnung.Views.About;
 
-public class AboutDatenschutzView : UserControl
+public partial class AboutDatenschutzView : UserControl
 {
     public AboutDatenschutzView()
     {
