@@ -106,7 +106,7 @@ public class App : Application
             await InitializeLicensingAsync();
 
             _splash?.SetStatus("Datenbank wird vorbereitet …");
-            await dbInit();
+            await Task.Run(dbInit);
 
             _splash?.SetStatus("Vorlagen werden vorbereitet …");
             await SeedEmbeddedTemplatesAsync();
@@ -423,7 +423,7 @@ public class App : Application
 
                 System.Diagnostics.Trace.WriteLine("[dbInit] Datenbank-Upgrade nicht möglich: " + upgradeErgebnis.Fehler);
             }
-            else if (upgradeErgebnis.Plan.Art != DatenbankUpgradeArt.Keine)
+            else if (upgradeErgebnis.Plan.Art != DatabaseUpgradeKind.Aktuell)
             {
                 System.Diagnostics.Trace.WriteLine(
                     $"[dbInit] Datenbank-Upgrade {upgradeErgebnis.Plan.Art}: " +
@@ -723,8 +723,8 @@ public class App : Application
         {
             services.AddSingleton<PersonalRechnungAvalonia.Models.IPdfExportService>(_ =>
                 new PersonalRechnung.Syncfusion.PdfLayout.PdfLayoutExportService(
-                    freiVermerkVonBranding: () => Branding.FreiVermerkText,
-                    brandNameFromSettings: () => Branding.BrandName));
+                    freiVermerkText: () => Branding.FreiVermerkText,
+                    marke: () => Branding.BrandName));
         }
         catch
         {

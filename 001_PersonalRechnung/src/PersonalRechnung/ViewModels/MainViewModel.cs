@@ -217,6 +217,7 @@ namespace PersonalRechnung.ViewModels
                 [typeof(RechnungenBezahltViewModel)] = () => Resolve<RechnungenBezahltViewModel>(),
                 [typeof(ReportsViewModel)] = () => Resolve<ReportsViewModel>(),
                 [typeof(MahnwesenViewModel)] = () => Resolve<MahnwesenViewModel>(),
+                [typeof(MahnlaufDiagnoseViewModel)] = () => Resolve<MahnlaufDiagnoseViewModel>(),
                 [typeof(EigeneDatenViewModel)] = () => Resolve<EigeneDatenViewModel>(),
                 [typeof(AboutViewModel)] = () => Resolve<AboutViewModel>(),
                 [typeof(DevViewModel)] = () => Resolve<DevViewModel>(),
@@ -502,6 +503,7 @@ namespace PersonalRechnung.ViewModels
             if (_features.IsModuleVisible(AppModule.Dunning))
             {
                 MenuItems.Add(new NavMenuItem { Key = "Menu_Dunning", Title = AppText.Get("Menu_Dunning"), IconGlyph = "📬", ViewModelType = typeof(MahnwesenViewModel) });
+                MenuItems.Add(new NavMenuItem { Key = "Menu_DunningDiagnosis", Title = AppText.Get("Menu_DunningDiagnosis"), IconGlyph = "🩺", ViewModelType = typeof(MahnlaufDiagnoseViewModel) });
             }
 
             MenuItems.Add(new NavMenuItem { Key = "Menu_CreateInvoice", Title = AppText.Get("Menu_CreateInvoice"), IconGlyph = "📝", ViewModelType = typeof(RechnungCreateViewModel) });
