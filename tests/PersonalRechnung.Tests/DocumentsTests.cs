@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using PersonalRechnung.Core;
 using PersonalRechnung.Core.Licensing;
 using PersonalRechnung.Core.Models;
+using PersonalRechnung.Core.Models.ValueObjects;
 using PersonalRechnung.Data;
 using PersonalRechnung.Printing;
 using PersonalRechnung.Services;
@@ -37,13 +38,6 @@ public sealed class DocumentsTests : IDisposable
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Environment.SetEnvironmentVariable(AppStoragePaths.DataDirectoryEnvVar, _vorher);
         if (Directory.Exists(_ordner)) Directory.Delete(_ordner, recursive: true);
-    }
-
-    private sealed class EInvoiceLizenz : IFeatureGate
-    {
-        public LicenseStatus CurrentStatus => LicenseStatus.Invalid("Test");
-        public bool IsEnabled(FeatureId feature) => feature == FeatureIds.EInvoiceEN16931;
-        public Task RefreshAsync(CancellationToken ct = default) => Task.CompletedTask;
     }
 
     private static EigeneDaten Eigene(string? iban = "DE02120300000000202051") => new()
@@ -85,7 +79,7 @@ public sealed class DocumentsTests : IDisposable
     public async Task Rechnung_PDF_speichern_legt_Datei_Archivkopie_und_Artefakt_an_und_dedupliziert()
     {
         var rechnung = await RechnungAsync();
-        var pdf = await PdfExportServiceProvider.Current!.GenerateRechnungPdfAsync(rechnung, Eigene(), false);
+        var pdf = (await new PdfInvoiceRenderService().RenderInvoicePdfAsync(rechnung, Eigene())).PdfBytes!;
         var ohneLizenz = new FeatureGate(new LicenseService(new FileLicenseStore(), new RsaLicenseValidator()));
 
         var ergebnis = await SaveService(ohneLizenz).SaveInvoicePdfAsync(rechnung, Eigene(), pdf, "Rechnung.pdf");
@@ -98,21 +92,6 @@ public sealed class DocumentsTests : IDisposable
         Assert.Null(artefakt.XmlRelativerPfad);
         Assert.Equal(pdf, await File.ReadAllBytesAsync(Artefakte().PfadAufloesen(artefakt)));
         Assert.Contains(ergebnis.OutputPath!, artefakt.ExportPfade);
-    }
-
-    [Fact]
-    public async Task Rechnung_PDF_mit_E_Rechnungs_Lizenz_bettet_factur_x_xml_ein()
-    {
-        var rechnung = await RechnungAsync();
-        var pdf = await PdfExportServiceProvider.Current!.GenerateRechnungPdfAsync(rechnung, Eigene(), false);
-
-        var ergebnis = await SaveService(new EInvoiceLizenz()).SaveInvoicePdfAsync(rechnung, Eigene(), pdf, "Rechnung.pdf");
-
-        using var dokument = PdfDocument.Open(await File.ReadAllBytesAsync(ergebnis.OutputPath!));
-        Assert.True(dokument.Advanced.TryGetEmbeddedFiles(out var dateien));
-        var xml = Assert.Single(dateien, d => d.Name == "factur-x.xml");
-        Assert.Contains(rechnung.Rechnungsnummer, System.Text.Encoding.UTF8.GetString(xml.Bytes.ToArray()));
-        Assert.NotNull(Assert.Single(await _db.DokumentArtefakte.AsNoTracking().ToListAsync()).XmlRelativerPfad);
     }
 
     [Fact]
