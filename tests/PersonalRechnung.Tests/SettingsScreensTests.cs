@@ -1,0 +1,203 @@
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PersonalRechnung.Core;
+using PersonalRechnung.Core.Licensing;
+using PersonalRechnung.Core.Models;
+using PersonalRechnung.Data;
+using PersonalRechnung.Localization;
+using PersonalRechnung.Printing;
+using PersonalRechnung.Services;
+using PersonalRechnung.Services.Features;
+using PersonalRechnung.Services.Licensing;
+using PersonalRechnung.ViewModels;
+
+namespace PersonalRechnung.Tests;
+
+/// <summary>Firmendaten, Vorlagen, About/Lizenz, Dev-Werkzeuge und Stammdaten-Dialoge: die View-Models, wie App.cs sie erzeugt, auf einem frischen Datenordner.</summary>
+[Collection("Datenordner")]
+public sealed class SettingsScreensTests : IDisposable
+{
+    private readonly string? _vorher = Environment.GetEnvironmentVariable(AppStoragePaths.DataDirectoryEnvVar);
+    private readonly string _ordner = Path.Combine(Path.GetTempPath(), "pr-screens3-" + Guid.NewGuid().ToString("N"));
+    private readonly ServiceProvider _sp;
+
+    public SettingsScreensTests()
+    {
+        Directory.CreateDirectory(_ordner);
+        Environment.SetEnvironmentVariable(AppStoragePaths.DataDirectoryEnvVar, _ordner);
+
+        // Wie App.ConfigureServices registriert (der Teil, den diese Seiten brauchen).
+        var services = new ServiceCollection();
+        services.AddSingleton<RechnungDbContextFactory>();
+        services.AddSingleton<IDatabaseProviderSettingsService, DatabaseProviderSettingsService>();
+        services.AddTransient(sp => sp.GetRequiredService<RechnungDbContextFactory>().CreateDbContext(Array.Empty<string>()));
+        services.AddTransient<IKundenService, KundenDbService>();
+        services.AddTransient<IArtikelService, ArtikelService>();
+        services.AddTransient<IKontoService, KontoService>();
+        services.AddTransient<IRechnungService, RechnungService>();
+        services.AddTransient<IRechnungsSaldoService, RechnungsSaldoService>();
+        services.AddTransient<StammdatenUebernahmeService>();
+        services.AddTransient<StammdublettenService>();
+        services.AddSingleton<IAppVersionService, AppVersionService>();
+        services.AddSingleton<ILicenseStore, FileLicenseStore>();
+        services.AddSingleton<ILicenseValidator, RsaLicenseValidator>();
+        services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<IFeatureGate, FeatureGate>();
+        services.AddSingleton<ITrialStore, FileTrialStore>();
+        services.AddSingleton<TrialEntitlementService>();
+        services.AddSingleton<IAppFeatureStateService, AppFeatureStateService>();
+        services.AddSingleton<EigeneDatenStorageService>();
+        services.AddTransient<IDemoDataService, DemoDataService>();
+        services.AddSingleton<IPlaceholderCatalog, PlaceholderCatalog>();
+        services.AddSingleton<IDocTypeRequirements, DocTypeRequirements>();
+        services.AddSingleton<ITemplateValidator, TemplateValidator>();
+        services.AddSingleton<IVorlagenPfadService, VorlagenPfadService>();
+        services.AddSingleton<IAusgabePfadService, AusgabePfadService>();
+        services.AddSingleton(sp => new EmbeddedTemplateDefaults(null, () => sp.GetRequiredService<IVorlagenPfadService>().AktuellerOrdner));
+        services.AddTransient<IVorlagenTokenLeser, WordVorlagenTokenLeser>();
+        services.AddTransient<IVorlagenPruefer, VorlagenPruefer>();
+        services.AddTransient<IVorlagenBibliothekService, VorlagenBibliothekService>();
+        services.AddTransient<VorlagenViewModel>();
+        services.AddTransient<AboutViewModel>();
+        services.AddTransient<DevViewModel>();
+        _sp = services.BuildServiceProvider();
+
+        using var db = Db();
+        db.Database.EnsureCreated();
+    }
+
+    public void Dispose()
+    {
+        _sp.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Environment.SetEnvironmentVariable(AppStoragePaths.DataDirectoryEnvVar, _vorher);
+        try { Directory.Delete(_ordner, true); } catch (IOException) { }
+    }
+
+    private T Get<T>() where T : notnull => _sp.GetRequiredService<T>();
+    private RechnungDbContext Db() => Get<RechnungDbContext>();
+
+    private static async Task BisAsync(Func<bool> bedingung)
+    {
+        for (var i = 0; i < 250 && !bedingung(); i++) await Task.Delay(20);
+        Assert.True(bedingung());
+    }
+
+    [Fact]
+    public async Task Vorlage_Importiert_UndFuerRechnungGewaehlt()
+    {
+        var vm = Get<VorlagenViewModel>();
+        await BisAsync(() => vm.Auswahl.Count > 0 || vm.FehlerMeldung is not null);
+        Assert.Null(vm.FehlerMeldung);
+
+        var datei = Path.Combine(_ordner, "Rechnung_KU_DE_Eigene_v1.docx");
+        using (var quelle = typeof(VorlagenViewModel).Assembly.GetManifestResourceStream("PersonalRechnung.Printing.Werksvorlagen.Rechnung_KU_DE_Standard_v1.docx")!)
+        using (var ziel = File.Create(datei)) quelle.CopyTo(ziel);
+        // Was ImportierenCommand nach der Dateiauswahl tut (der Dateidialog braucht ein Hauptfenster).
+        await (Task)typeof(VorlagenViewModel).GetMethod("PruefeDateiAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(vm, [datei, true])!;
+        Assert.Null(vm.FehlerMeldung);
+
+        var zeile = vm.Auswahl.Single(z => z.Typ == DocumentKind.Rechnung);
+        var eigene = zeile.Kandidaten.Single(k => k.Name == "Rechnung_KU_DE_Eigene_v1");
+        zeile.Ausgewaehlt = eigene;
+        await BisAsync(() => vm.StatusMeldung == AppText.Format("Ui_Vorlagen_Status_SelectionSaved", "Rechnung"));
+
+        var gewaehlt = await Get<IVorlagenBibliothekService>().GetAusgewaehlteAsync(DocumentKind.Rechnung, TaxRegime.Kleinunternehmer);
+        Assert.Equal(eigene.Id, gewaehlt?.Id);
+    }
+
+    [Fact]
+    public async Task Lizenz_MitFalscherSignatur_WirdMitMeldungAbgewiesen_EditionBleibt()
+    {
+        var vm = Get<AboutViewModel>();
+        var jetzt = DateTimeOffset.UtcNow;
+        var dokument = new LicenseDocument("L-1", new LicensedUser("Test", "U-1", EmailHash: "h"),
+            jetzt.AddDays(-2), jetzt.AddDays(-1), jetzt.AddYears(1), "Basis", [], jetzt, "Test");
+        vm.LicenseKeyInput = JsonSerializer.Serialize(new SignedLicenseEnvelope(
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(dokument))),
+            Convert.ToBase64String(new byte[256])));
+
+        await vm.ActivateCommand.ExecuteAsync(null);
+
+        Assert.False(vm.IsLicensed);
+        Assert.False(string.IsNullOrWhiteSpace(vm.ActivationMessage));
+        Assert.Equal(vm.LicenseStatusText, vm.ActivationMessage);
+        Assert.Equal(AppEdition.Pro, Get<IAppFeatureStateService>().Edition);
+        Assert.Equal(AppEditionInfo.DisplayName(AppEdition.Pro), vm.EditionName);
+    }
+
+    [Fact]
+    public async Task Dev_ZuruecksetzenUndDemoSeed_FuellenDieDatenbank()
+    {
+        var vm = Get<DevViewModel>();
+        await vm.SeedDatabaseCommand.ExecuteAsync(null);
+        using (var db = Db()) Assert.True(await db.Rechnungen.CountAsync() > 0);
+
+        await vm.ResetDatabaseCommand.ExecuteAsync(null);
+        using (var db = Db()) Assert.Equal(0, await db.Kunden.CountAsync());
+
+        await vm.SeedDatabaseCommand.ExecuteAsync(null);
+        using (var db = Db())
+        {
+            Assert.True(await db.Kunden.CountAsync() > 0);
+            Assert.True(await db.Rechnungen.CountAsync() > 0);
+        }
+    }
+
+    [Fact]
+    public async Task Stammdatenuebernahme_LegtKundenAusRechnungenOhneKundeAn()
+    {
+        using (var db = Db())
+        {
+            // Rechnungen aus der Frei-Edition: ein Name, keine Kundenzeile (der Fremdschlüssel lässt das sonst nicht zu).
+            await db.Database.OpenConnectionAsync();
+            await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = OFF");
+            var r = new Rechnung
+            {
+                Rechnungsnummer = "R-1", Kundenname = "Bäckerei Huber", Datum = DateOnly.FromDateTime(DateTime.Today), Status = RechnungsStatus.Offen,
+                Rechnungsadresse = new Adresse { Plz = "80331", Ort = "München" },
+                Positionen = [new Position { Bezeichnung = "Brötchen", Menge = 10, Einheit = "Stk", EinzelNetto = Money.FromDecimal(1m), Steuersatz = SteuerKategorie.Normal }]
+            };
+            (r.SummeNetto, r.SummeSteuer, r.SummeBrutto) = (r.Netto, r.Steuer, r.Brutto);
+            r.SteuerAufschluesselungJson = Steueraufschluesselung.Serialisiere(Steueraufschluesselung.Berechne(r));
+            db.Rechnungen.Add(r);
+            await db.SaveChangesAsync();
+        }
+
+        var vm = new StammdatenUebernahmeViewModel(Get<StammdatenUebernahmeService>(), "Pro");
+        await vm.LadePlanAsync();
+        Assert.Single(vm.Kunden);
+        await vm.UebernehmenCommand.ExecuteAsync(null);
+
+        Assert.True(vm.IstAbgeschlossen);
+        using var pruef = Db();
+        var kunde = Assert.Single(await pruef.Kunden.ToListAsync());
+        Assert.Equal(kunde.Id, (await pruef.Rechnungen.SingleAsync()).KundeId);
+    }
+
+    [Fact]
+    public async Task Dublettenbereinigung_LaesstVonZweiKundenEinenUebrig()
+    {
+        var kunden = Get<IKundenService>();
+        foreach (var name in new[] { "Delta GmbH", "DELTA GmbH" })
+        {
+            await kunden.CreateAsync(new Kunde
+            {
+                Name = name, Kundennummer = await kunden.GetNextKundennummerAsync(),
+                Postadresse = new Adresse { Strasse = "Hauptstr.", Hausnummer = "1", Plz = "10115", Ort = "Berlin" }
+            });
+        }
+
+        var vm = new StammdublettenViewModel(Get<StammdublettenService>());
+        await vm.LadePlanAsync();
+        await vm.BereinigenCommand.ExecuteAsync(null);
+
+        Assert.True(vm.IstAbgeschlossen);
+        using var db = Db();
+        Assert.Equal(1, await db.Kunden.CountAsync());
+    }
+}
