@@ -135,7 +135,7 @@ namespace PersonalRechnung.ViewModels
                         // Zuerst den Kundenstamm zeigen, dann den Kontakt-Manager öffnen;
                         // wird dort "Neuer Kunde" gewählt, folgt der Editor für den Folgekunden.
                         CurrentView = Resolve<CustomersViewModel>();
-                        var managerAusgang = await KontaktManagerDialog.ShowAsync(kundenService, kunde, istKundenFlow: true);
+                        var managerAusgang = await KontaktManagerDialog.ShowAsync(kundenService, kunde, neuerKundeKontext: true);
                         if (managerAusgang?.Ergebnis == KontaktManagerErgebnis.NeuerKunde)
                         {
                             OpenKundeNeu();
