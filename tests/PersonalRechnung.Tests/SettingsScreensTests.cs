@@ -12,7 +12,9 @@ using PersonalRechnung.Printing;
 using PersonalRechnung.Services;
 using PersonalRechnung.Services.Features;
 using PersonalRechnung.Services.Licensing;
+using PersonalRechnung.Syncfusion.PdfLayout;
 using PersonalRechnung.ViewModels;
+using PersonalRechnungAvalonia.Models;
 
 namespace PersonalRechnung.Tests;
 
@@ -63,6 +65,10 @@ public sealed class SettingsScreensTests : IDisposable
         services.AddTransient<VorlagenViewModel>();
         services.AddTransient<AboutViewModel>();
         services.AddTransient<DevViewModel>();
+        services.AddSingleton<IAppUpdateConfigService, AppUpdateConfigService>();
+        services.AddSingleton<IAppUpdateService, VelopackUpdateService>();
+        services.AddTransient<Services.Sicherung.IDatenSicherungService, Services.Sicherung.DatenSicherungService>();
+        services.AddTransient<EigeneDatenViewModel>();
         _sp = services.BuildServiceProvider();
 
         using var db = Db();
@@ -84,6 +90,37 @@ public sealed class SettingsScreensTests : IDisposable
     {
         for (var i = 0; i < 250 && !bedingung(); i++) await Task.Delay(20);
         Assert.True(bedingung());
+    }
+
+    [Fact]
+    public async Task Firmendaten_Gespeichert_WiederGelesen_UndImRechnungsPdf()
+    {
+        // Die eingebettete Vorlagen-Seite lädt im Hintergrund; abwarten, damit nichts über das Testende hinaus läuft.
+        var vm = Get<EigeneDatenViewModel>();
+        await BisAsync(() => vm.Vorlagen.Auswahl.Count > 0);
+        await vm.LoadEigeneDatenAsyncCommand.ExecuteAsync(null);
+        vm.EigeneDaten.Name = "Neue Firma Lange KG";
+        vm.EigeneDaten.Adresse.Ort = "Passau";
+        Assert.True(vm.IsDirty);
+        await vm.SaveEigeneDatenAsyncCommand.ExecuteAsync(null);
+        Assert.False(vm.IsDirty);
+
+        var neu = Get<EigeneDatenViewModel>();
+        await BisAsync(() => neu.Vorlagen.Auswahl.Count > 0);
+        await neu.LoadEigeneDatenAsyncCommand.ExecuteAsync(null);
+        Assert.Equal("Neue Firma Lange KG", neu.EigeneDaten.Name);
+        Assert.Equal("Passau", neu.EigeneDaten.Adresse.Ort);
+
+        // wie App.TrySetPdfExportServiceProvider; die Rechnung druckt mit den gespeicherten Firmendaten.
+        PdfExportServiceProvider.Current = new PdfLayoutExportService(() => Branding.FreiVermerkText, () => Branding.BrandName);
+        var rechnung = new Rechnung
+        {
+            Rechnungsnummer = "R-9", Datum = DateOnly.FromDateTime(DateTime.Today), Kundenname = "Beispiel AG", Status = RechnungsStatus.Offen,
+            Positionen = [new Position { Bezeichnung = "Beratung", Menge = 1, Einheit = "Std", EinzelNetto = 100m, Steuersatz = SteuerKategorie.Normal }]
+        };
+        var pdf = (await new PdfInvoiceRenderService().RenderInvoicePdfAsync(rechnung, await Get<EigeneDatenStorageService>().LoadAsync())).PdfBytes!;
+        using var dokument = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        Assert.Contains("Neue Firma Lange KG", string.Join(" ", dokument.GetPages().Select(s => s.Text)));
     }
 
     [Fact]
@@ -135,7 +172,7 @@ public sealed class SettingsScreensTests : IDisposable
     {
         var vm = Get<DevViewModel>();
         await vm.SeedDatabaseCommand.ExecuteAsync(null);
-        using (var db = Db()) Assert.True(await db.Rechnungen.CountAsync() > 0);
+        using (var db = Db()) Assert.True(await db.Rechnungen.CountAsync() > 0, vm.DevStatusMessage);
 
         await vm.ResetDatabaseCommand.ExecuteAsync(null);
         using (var db = Db()) Assert.Equal(0, await db.Kunden.CountAsync());
