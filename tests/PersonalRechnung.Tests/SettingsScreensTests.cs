@@ -1,4 +1,11 @@
 using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Logging;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using System.Text;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -14,6 +21,7 @@ using PersonalRechnung.Services.Features;
 using PersonalRechnung.Services.Licensing;
 using PersonalRechnung.Syncfusion.PdfLayout;
 using PersonalRechnung.ViewModels;
+using PersonalRechnung.Views;
 using PersonalRechnungAvalonia.Models;
 
 namespace PersonalRechnung.Tests;
@@ -90,6 +98,37 @@ public sealed class SettingsScreensTests : IDisposable
     {
         for (var i = 0; i < 250 && !bedingung(); i++) await Task.Delay(20);
         Assert.True(bedingung());
+    }
+
+    /// <summary>Eine Rechnung aus der Frei-Edition: ein Name, keine Kundenzeile (der Fremdschlüssel lässt das sonst nicht zu).</summary>
+    private async Task RechnungOhneKundeAsync()
+    {
+        using var db = Db();
+        await db.Database.OpenConnectionAsync();
+        await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = OFF");
+        var r = new Rechnung
+        {
+            Rechnungsnummer = "R-1", Kundenname = "Bäckerei Huber", Datum = DateOnly.FromDateTime(DateTime.Today), Status = RechnungsStatus.Offen,
+            Rechnungsadresse = new Adresse { Plz = "80331", Ort = "München" },
+            Positionen = [new Position { Bezeichnung = "Brötchen", Menge = 10, Einheit = "Stk", EinzelNetto = Money.FromDecimal(1m), Steuersatz = SteuerKategorie.Normal }]
+        };
+        (r.SummeNetto, r.SummeSteuer, r.SummeBrutto) = (r.Netto, r.Steuer, r.Brutto);
+        r.SteuerAufschluesselungJson = Steueraufschluesselung.Serialisiere(Steueraufschluesselung.Berechne(r));
+        db.Rechnungen.Add(r);
+        await db.SaveChangesAsync();
+    }
+
+    private async Task DoppelteKundenAsync()
+    {
+        var kunden = Get<IKundenService>();
+        foreach (var name in new[] { "Delta GmbH", "DELTA GmbH" })
+        {
+            await kunden.CreateAsync(new Kunde
+            {
+                Name = name, Kundennummer = await kunden.GetNextKundennummerAsync(),
+                Postadresse = new Adresse { Strasse = "Hauptstr.", Hausnummer = "1", Plz = "10115", Ort = "Berlin" }
+            });
+        }
     }
 
     [Fact]
@@ -188,22 +227,7 @@ public sealed class SettingsScreensTests : IDisposable
     [Fact]
     public async Task Stammdatenuebernahme_LegtKundenAusRechnungenOhneKundeAn()
     {
-        using (var db = Db())
-        {
-            // Rechnungen aus der Frei-Edition: ein Name, keine Kundenzeile (der Fremdschlüssel lässt das sonst nicht zu).
-            await db.Database.OpenConnectionAsync();
-            await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = OFF");
-            var r = new Rechnung
-            {
-                Rechnungsnummer = "R-1", Kundenname = "Bäckerei Huber", Datum = DateOnly.FromDateTime(DateTime.Today), Status = RechnungsStatus.Offen,
-                Rechnungsadresse = new Adresse { Plz = "80331", Ort = "München" },
-                Positionen = [new Position { Bezeichnung = "Brötchen", Menge = 10, Einheit = "Stk", EinzelNetto = Money.FromDecimal(1m), Steuersatz = SteuerKategorie.Normal }]
-            };
-            (r.SummeNetto, r.SummeSteuer, r.SummeBrutto) = (r.Netto, r.Steuer, r.Brutto);
-            r.SteuerAufschluesselungJson = Steueraufschluesselung.Serialisiere(Steueraufschluesselung.Berechne(r));
-            db.Rechnungen.Add(r);
-            await db.SaveChangesAsync();
-        }
+        await RechnungOhneKundeAsync();
 
         var vm = new StammdatenUebernahmeViewModel(Get<StammdatenUebernahmeService>(), "Pro");
         await vm.LadePlanAsync();
@@ -219,15 +243,7 @@ public sealed class SettingsScreensTests : IDisposable
     [Fact]
     public async Task Dublettenbereinigung_LaesstVonZweiKundenEinenUebrig()
     {
-        var kunden = Get<IKundenService>();
-        foreach (var name in new[] { "Delta GmbH", "DELTA GmbH" })
-        {
-            await kunden.CreateAsync(new Kunde
-            {
-                Name = name, Kundennummer = await kunden.GetNextKundennummerAsync(),
-                Postadresse = new Adresse { Strasse = "Hauptstr.", Hausnummer = "1", Plz = "10115", Ort = "Berlin" }
-            });
-        }
+        await DoppelteKundenAsync();
 
         var vm = new StammdublettenViewModel(Get<StammdublettenService>());
         await vm.LadePlanAsync();
@@ -236,5 +252,70 @@ public sealed class SettingsScreensTests : IDisposable
         Assert.True(vm.IstAbgeschlossen);
         using var db = Db();
         Assert.Equal(1, await db.Kunden.CountAsync());
+    }
+
+    [AvaloniaFact]
+    public void Thema_Gespeichert_Angewendet_UndBeimNaechstenStartWiederGelesen()
+    {
+        new SettingsViewModel(new ThemeSettingsService()).SetThemeDarkCommand.Execute(null);
+        Assert.Equal(ThemeVariant.Dark, Application.Current!.RequestedThemeVariant);
+
+        var neu = new SettingsViewModel(new ThemeSettingsService());
+        Assert.True(neu.IsThemeDark);
+        neu.SetThemeSystemCommand.Execute(null);
+    }
+
+    private sealed class Bindungsfehler : ILogSink
+    {
+        public List<string> Meldungen { get; } = [];
+        public bool IsEnabled(LogEventLevel level, string area) => area == LogArea.Binding && level >= LogEventLevel.Warning;
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Meldungen.Add(messageTemplate);
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues) =>
+            Meldungen.Add(messageTemplate + " " + string.Join(" | ", propertyValues));
+    }
+
+    [AvaloniaFact]
+    public async Task Seiten_OeffnenMitIhremViewModel_OhneBindungsfehler()
+    {
+        await RechnungOhneKundeAsync();
+        await DoppelteKundenAsync();
+        var uebernahme = new StammdatenUebernahmeViewModel(Get<StammdatenUebernahmeService>(), "Pro");
+        await uebernahme.LadePlanAsync();
+        var dubletten = new StammdublettenViewModel(Get<StammdublettenService>());
+        await dubletten.LadePlanAsync();
+        var eigene = Get<EigeneDatenViewModel>();
+        await BisAsync(() => eigene.Vorlagen.Auswahl.Count > 0);
+
+        var fehler = new Bindungsfehler();
+        var vorher = Logger.Sink;
+        Logger.Sink = fehler;
+        try
+        {
+            Control[] seiten =
+            [
+                new EigeneDatenView { DataContext = eigene },
+                new AboutView { DataContext = Get<AboutViewModel>() },
+                new DevView { DataContext = Get<DevViewModel>() },
+                new SettingsView { DataContext = new SettingsViewModel(new ThemeSettingsService()) },
+                new StammdatenUebernahmeView { DataContext = uebernahme },
+                new StammdublettenView { DataContext = dubletten },
+            ];
+            foreach (var seite in seiten)
+            {
+                var fenster = new Window { Content = seite };
+                fenster.Show();
+                Dispatcher.UIThread.RunJobs();
+                // Jeden Reiter einmal zeigen, damit auch dessen Inhalt gebunden wird.
+                foreach (var reiter in seite.GetVisualDescendants().OfType<TabControl>().ToList())
+                    for (var i = 0; i < reiter.ItemCount; i++) { reiter.SelectedIndex = i; Dispatcher.UIThread.RunJobs(); }
+                fenster.Close();
+            }
+        }
+        finally
+        {
+            Logger.Sink = vorher;
+        }
+
+        Assert.Empty(fehler.Meldungen);
     }
 }
