@@ -192,6 +192,7 @@ public sealed partial class PaymentViewModel : ViewModelBase
             Betrag      = z.Betrag,
             Datum       = z.Datum,
             Zahlungsart = z.Zahlungsart,
+            Absender    = z.Absender,
             Referenz    = z.Referenz,
             Rechnungsnummer       = z.Rechnungsnummer,
             Notiz       = z.Notiz
