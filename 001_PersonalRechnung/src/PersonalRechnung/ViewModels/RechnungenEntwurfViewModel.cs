@@ -1,5 +1,6 @@
 using PersonalRechnung.Core.Licensing;
 using PersonalRechnung.Core.Models;
+using PersonalRechnung.Localization;
 using PersonalRechnung.Services;
 using System.Threading.Tasks;
 
@@ -24,6 +25,7 @@ public sealed class RechnungenEntwurfViewModel : RechnungBaseViewModel
     {
     }
 
+    public override string HeaderTitle => AppText.Get("Menu_Drafts");
     public override bool CanCreateNewInvoice => true;
     public override bool ShowOverdueDaysColumn => false;
 
