@@ -67,7 +67,7 @@ public sealed class InvoiceScreensTests : IDisposable
         var kunde = await kunden.CreateAsync(new Kunde
         {
             Name = "Muster GmbH", Kundennummer = await kunden.GetNextKundennummerAsync(),
-            Postadresse = new Adresse { Strasse = "Hauptstr.", Hausnummer = "1", Plz = "10115", Ort = "Berlin" }
+            Postadresse = new Adresse { Strasse = "Hauptstr.", Hausnummer = "1", Plz = "10115", Ort = "Berlin", Land = "DE" }
         });
         var artikelDienst = Get<IArtikelService>();
         foreach (var (name, preis) in new[] { ("Beratung", 100m), ("Reise", 50m) })
@@ -149,7 +149,7 @@ public sealed class InvoiceScreensTests : IDisposable
         public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
         public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Meldungen.Add(messageTemplate);
         public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues) =>
-            Meldungen.Add(messageTemplate + " | " + string.Join(", ", propertyValues));
+            Meldungen.Add(string.Join(" | ", propertyValues));
     }
 
     [AvaloniaFact]
@@ -182,6 +182,6 @@ public sealed class InvoiceScreensTests : IDisposable
             }
         }
         finally { Logger.Sink = vorher; }
-        Assert.Empty(sink.Meldungen);
+        Assert.True(sink.Meldungen.Count == 0, string.Join("\n", sink.Meldungen.Distinct()));
     }
 }
