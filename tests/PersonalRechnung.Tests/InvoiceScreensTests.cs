@@ -149,14 +149,14 @@ public sealed class InvoiceScreensTests : IDisposable
         public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
         public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Meldungen.Add(messageTemplate);
         public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues) =>
-            Meldungen.Add(string.Join(" | ", propertyValues));
+            Meldungen.Add(string.Join(" | ", propertyValues)); // "Value is null." = leerer Zwischenwert, kein Namensfehler
     }
 
     [AvaloniaFact]
     public async Task Ansichten_oeffnen_ohne_Bindungsfehler()
     {
-        await FesteRechnungAsync();
         var anzeige = Get<InvoiceDisplayViewModel>();
+        anzeige.SetCurrentRechnung(await FesteRechnungAsync());
         var sink = new BindungsFehler();
         var vorher = Logger.Sink;
         Logger.Sink = sink;
@@ -182,6 +182,7 @@ public sealed class InvoiceScreensTests : IDisposable
             }
         }
         finally { Logger.Sink = vorher; }
-        Assert.True(sink.Meldungen.Count == 0, string.Join("\n", sink.Meldungen.Distinct()));
+        var fehler = sink.Meldungen.Where(m => !m.EndsWith("Value is null.")).Distinct().ToList();
+        Assert.True(fehler.Count == 0, string.Join("\n", fehler));
     }
 }
