@@ -19,10 +19,8 @@ using PersonalRechnung.Printing;
 using PersonalRechnung.Services;
 using PersonalRechnung.Services.Features;
 using PersonalRechnung.Services.Licensing;
-using PersonalRechnung.Syncfusion.PdfLayout;
 using PersonalRechnung.ViewModels;
 using PersonalRechnung.Views;
-using PersonalRechnungAvalonia.Models;
 
 namespace PersonalRechnung.Tests;
 
@@ -39,45 +37,8 @@ public sealed class SettingsScreensTests : IDisposable
         Directory.CreateDirectory(_ordner);
         Environment.SetEnvironmentVariable(AppStoragePaths.DataDirectoryEnvVar, _ordner);
 
-        // Wie App.ConfigureServices registriert (der Teil, den diese Seiten brauchen).
-        var services = new ServiceCollection();
-        services.AddSingleton<RechnungDbContextFactory>();
-        services.AddSingleton<IDatabaseProviderSettingsService, DatabaseProviderSettingsService>();
-        services.AddTransient(sp => sp.GetRequiredService<RechnungDbContextFactory>().CreateDbContext(Array.Empty<string>()));
-        services.AddTransient<IKundenService, KundenDbService>();
-        services.AddTransient<IArtikelService, ArtikelService>();
-        services.AddTransient<IKontoService, KontoService>();
-        services.AddTransient<IRechnungService, RechnungService>();
-        services.AddTransient<IRechnungsSaldoService, RechnungsSaldoService>();
-        services.AddTransient<StammdatenUebernahmeService>();
-        services.AddTransient<StammdublettenService>();
-        services.AddSingleton<IAppVersionService, AppVersionService>();
-        services.AddSingleton<ILicenseStore, FileLicenseStore>();
-        services.AddSingleton<ILicenseValidator, RsaLicenseValidator>();
-        services.AddSingleton<ILicenseService, LicenseService>();
-        services.AddSingleton<IFeatureGate, FeatureGate>();
-        services.AddSingleton<ITrialStore, FileTrialStore>();
-        services.AddSingleton<TrialEntitlementService>();
-        services.AddSingleton<IAppFeatureStateService, AppFeatureStateService>();
-        services.AddSingleton<EigeneDatenStorageService>();
-        services.AddTransient<IDemoDataService, DemoDataService>();
-        services.AddSingleton<IPlaceholderCatalog, PlaceholderCatalog>();
-        services.AddSingleton<IDocTypeRequirements, DocTypeRequirements>();
-        services.AddSingleton<ITemplateValidator, TemplateValidator>();
-        services.AddSingleton<IVorlagenPfadService, VorlagenPfadService>();
-        services.AddSingleton<IAusgabePfadService, AusgabePfadService>();
-        services.AddSingleton(sp => new EmbeddedTemplateDefaults(null, () => sp.GetRequiredService<IVorlagenPfadService>().AktuellerOrdner));
-        services.AddTransient<IVorlagenTokenLeser, WordVorlagenTokenLeser>();
-        services.AddTransient<IVorlagenPruefer, VorlagenPruefer>();
-        services.AddTransient<IVorlagenBibliothekService, VorlagenBibliothekService>();
-        services.AddTransient<VorlagenViewModel>();
-        services.AddTransient<AboutViewModel>();
-        services.AddTransient<DevViewModel>();
-        services.AddSingleton<IAppUpdateConfigService, AppUpdateConfigService>();
-        services.AddSingleton<IAppUpdateService, VelopackUpdateService>();
-        services.AddTransient<Services.Sicherung.IDatenSicherungService, Services.Sicherung.DatenSicherungService>();
-        services.AddTransient<EigeneDatenViewModel>();
-        _sp = services.BuildServiceProvider();
+        // App.ConfigureServices, wie der Start es aufruft (setzt auch PdfExportServiceProvider.Current).
+        _sp = (ServiceProvider)typeof(App).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
 
         using var db = Db();
         db.Database.EnsureCreated();
@@ -150,8 +111,7 @@ public sealed class SettingsScreensTests : IDisposable
         Assert.Equal("Neue Firma Lange KG", neu.EigeneDaten.Name);
         Assert.Equal("Passau", neu.EigeneDaten.Adresse.Ort);
 
-        // wie App.TrySetPdfExportServiceProvider; die Rechnung druckt mit den gespeicherten Firmendaten.
-        PdfExportServiceProvider.Current = new PdfLayoutExportService(() => Branding.FreiVermerkText, () => Branding.BrandName);
+        // Die Rechnung druckt mit den gespeicherten Firmendaten.
         var rechnung = new Rechnung
         {
             Rechnungsnummer = "R-9", Datum = DateOnly.FromDateTime(DateTime.Today), Kundenname = "Beispiel AG", Status = RechnungsStatus.Offen,
