@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
@@ -26,14 +27,8 @@ public sealed class BackupUpdateTests : IDisposable
         Directory.CreateDirectory(_ordner);
         Environment.SetEnvironmentVariable(AppStoragePaths.DataDirectoryEnvVar, _ordner);
 
-        // Wie App.cs registriert.
-        var services = new ServiceCollection();
-        services.AddSingleton<RechnungDbContextFactory>();
-        services.AddSingleton<IAppVersionService, AppVersionService>();
-        services.AddTransient<IDatenSicherungService, DatenSicherungService>();
-        services.AddSingleton<IAppUpdateConfigService, AppUpdateConfigService>();
-        services.AddSingleton<IAppUpdateService, VelopackUpdateService>();
-        _sp = services.BuildServiceProvider();
+        // App.ConfigureServices, wie der Start es aufruft.
+        _sp = (ServiceProvider)typeof(App).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
 
         using var db = Db();
         db.Database.EnsureCreated();

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PersonalRechnung.Core;
@@ -26,23 +27,8 @@ public sealed class ServicesTests : IDisposable
         Directory.CreateDirectory(_ordner);
         Environment.SetEnvironmentVariable(AppStoragePaths.DataDirectoryEnvVar, _ordner);
 
-        // As App.ConfigureServices registers them.
-        var services = new ServiceCollection();
-        services.AddSingleton<RechnungDbContextFactory>();
-        services.AddSingleton<IDatabaseProviderSettingsService, DatabaseProviderSettingsService>();
-        services.AddTransient(sp => sp.GetRequiredService<RechnungDbContextFactory>().CreateDbContext(Array.Empty<string>()));
-        services.AddTransient<IKundenService, KundenDbService>();
-        services.AddTransient<IArtikelService, ArtikelService>();
-        services.AddTransient<IKontoService, KontoService>();
-        services.AddTransient<IRechnungService, RechnungService>();
-        services.AddTransient<IMahnService, MahnService>();
-        services.AddTransient<IRechnungsSaldoService, RechnungsSaldoService>();
-        services.AddTransient<StammdatenUebernahmeService>();
-        services.AddTransient<StammdublettenService>();
-        services.AddSingleton<ITrialStore, FileTrialStore>();
-        services.AddSingleton<TrialEntitlementService>();
-        services.AddSingleton<IAppFeatureStateService, AppFeatureStateService>();
-        _sp = services.BuildServiceProvider();
+        // App.ConfigureServices, wie der Start es aufruft.
+        _sp = (ServiceProvider)typeof(App).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
 
         using var db = Db();
         db.Database.EnsureCreated();
