@@ -7,6 +7,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using PersonalRechnung.Core;
 using PersonalRechnung.Core.Models;
+using PersonalRechnung.Core.Models.ValueObjects;
 using PersonalRechnung.Data;
 using PersonalRechnung.Services;
 using PersonalRechnung.Services.Features;
@@ -53,16 +54,22 @@ public sealed class InvoiceScreensTests : IDisposable
         Assert.True(bedingung());
     }
 
-    /// <summary>Wie MainViewModel.OpenRechnungCreate den Editor anlegt.</summary>
-    private RechnungCreateViewModel Editor() => new(Get<IRechnungService>(), Get<IRechnungValidator>(), Get<IKundenService>(),
-        Get<IArtikelService>(), Get<EigeneDatenStorageService>(), null, null, Get<IAppFeatureStateService>());
+    /// <summary>Der Editor, wie MainViewModel.OpenRechnungCreate ihn öffnet.</summary>
+    private RechnungCreateViewModel Editor()
+    {
+        var main = Get<MainViewModel>();
+        MainViewModel.ShowRechnungCreateRequest!(null!);
+        return Assert.IsType<RechnungCreateViewModel>(main.CurrentView);
+    }
 
     private ArtikelEditViewModel ArtikelEditor(Action<bool, Artikel?> onClose) =>
         new(Get<IArtikelService>(), Get<EigeneDatenStorageService>(), null, onClose);
 
-    /// <summary>Kunde und zwei Artikel im Editor gewählt, final gespeichert.</summary>
+    /// <summary>Regelbesteuerte Firma: Kunde und zwei Artikel im Editor gewählt, direkt final gespeichert.</summary>
     private async Task<Rechnung> FesteRechnungAsync()
     {
+        await Get<EigeneDatenStorageService>().SaveAsync(new EigeneDaten { Name = "Testfirma KG", IstKleinunternehmer = false,
+            Steuerangaben = new Steuerangaben { Steuernummer = "12/345/67890", UstId = "DE123456789" } });
         var kunden = Get<IKundenService>();
         var kunde = await kunden.CreateAsync(new Kunde
         {
@@ -86,6 +93,7 @@ public sealed class InvoiceScreensTests : IDisposable
         Assert.Null(vm.ErrorMessage);
         Assert.Empty(vm.ValidationErrors);
         Assert.Equal(RechnungsStatus.Offen, vm.EntwurfRechnung.Status);
+        Assert.IsType<RechnungenOffenViewModel>(Get<MainViewModel>().CurrentView);
         return vm.EntwurfRechnung;
     }
 
@@ -106,6 +114,8 @@ public sealed class InvoiceScreensTests : IDisposable
         await anzeige.SucheNachRechnungsnummerCommand.ExecuteAsync(null);
         Assert.Equal(rechnung.Id, anzeige.SelectedRechnung?.Id);
         Assert.Equal(2, anzeige.SelectedRechnung!.Positionen.Count);
+        Assert.True(anzeige.ShowSteuergruppen);
+        Assert.Equal(Money.FromDecimal(28.50m), anzeige.PositionenSteuerGesamt);
     }
 
     [AvaloniaFact]

@@ -207,7 +207,7 @@ namespace PersonalRechnung.ViewModels
                 [typeof(ArtikelViewModel)] = () => Resolve<ArtikelViewModel>(),
                 [typeof(RechnungenViewModel)] = () => Resolve<RechnungenViewModel>(),
                 [typeof(InvoiceDisplayViewModel)] = () => Resolve<InvoiceDisplayViewModel>(),
-                [typeof(RechnungCreateViewModel)] = () => Resolve<RechnungCreateViewModel>(),
+                [typeof(RechnungCreateViewModel)] = () => RechnungEditor(null),
                 [typeof(PaymentCaptureViewModel)] = () => Resolve<PaymentCaptureViewModel>(),
                 [typeof(PaymentViewModel)] = () => Resolve<PaymentViewModel>(),
                 [typeof(KontenViewModel)] = () => Resolve<KontenViewModel>(),
@@ -712,18 +712,24 @@ namespace PersonalRechnung.ViewModels
                 return;
             }
 
-            var editorViewModel = new RechnungCreateViewModel(
+            CurrentView = RechnungEditor(rechnung);
+        }
+
+        // Nach Speichern oder Abbrechen zurück zur passenden Rechnungsliste.
+        private RechnungCreateViewModel RechnungEditor(Rechnung? rechnung) => new RechnungCreateViewModel(
                 _serviceProvider.GetRequiredService<IRechnungService>(),
                 _serviceProvider.GetRequiredService<IRechnungValidator>(),
                 _serviceProvider.GetRequiredService<IKundenService>(),
                 _serviceProvider.GetRequiredService<IArtikelService>(),
                 _serviceProvider.GetRequiredService<EigeneDatenStorageService>(),
                 rechnung,
-                null,
+                (_, gespeichert) => CurrentView = (gespeichert ?? rechnung)?.Status switch
+                {
+                    null => Resolve<RechnungenViewModel>(),
+                    RechnungsStatus.Entwurf => Resolve<RechnungenEntwurfViewModel>(),
+                    _ => Resolve<RechnungenOffenViewModel>()
+                },
                 _features);
-
-            CurrentView = editorViewModel;
-        }
 
         private void OpenPaymentAssignment()
         {

@@ -275,22 +275,27 @@ public partial class RechnungCreateViewModel : ViewModelBase
             _allArtikel = artikelListe.ToList();
             ApplyArtikelFilter();
 
-            if (EntwurfRechnung.KundeId != Guid.Empty)
+            // Erst nach dem Befüllen der Liste (SyncCollection) wählen: das Leeren
+            // der Liste setzt die Auswahl der ComboBox sonst zurück.
+            Dispatcher.UIThread.Post(() =>
             {
-                var selectedKunde = FindKundeById(EntwurfRechnung.KundeId);
-                if (selectedKunde != null)
+                if (EntwurfRechnung.KundeId != Guid.Empty)
                 {
-                    _suppressKundeSelectionSnapshot = true;
-                    try
+                    var selectedKunde = FindKundeById(EntwurfRechnung.KundeId);
+                    if (selectedKunde != null)
                     {
-                        SelectedKunde = selectedKunde;
-                    }
-                    finally
-                    {
-                        _suppressKundeSelectionSnapshot = false;
+                        _suppressKundeSelectionSnapshot = true;
+                        try
+                        {
+                            SelectedKunde = selectedKunde;
+                        }
+                        finally
+                        {
+                            _suppressKundeSelectionSnapshot = false;
+                        }
                     }
                 }
-            }
+            }, DispatcherPriority.Background);
         }
         finally
         {
@@ -603,6 +608,7 @@ public partial class RechnungCreateViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanFinalSpeichern))]
     private async Task FinalSpeichernAsync(CancellationToken ct = default)
     {
+        await ApplySteuerSnapshotAndPositionRulesAsync();
         await SaveInternalAsync(_validator.ValidateForFinal(EntwurfRechnung), true, ct);
     }
 
@@ -884,6 +890,8 @@ public partial class RechnungCreateViewModel : ViewModelBase
             EntwurfRechnung.SteuernummerSnapshot = eigeneDaten.Steuerangaben?.Steuernummer;
             EntwurfRechnung.UstIdSnapshot = eigeneDaten.Steuerangaben?.UstId;
         }
+
+        EntwurfRechnung.IsKleinunternehmer = EntwurfRechnung.SteuerModusZumZeitpunkt == Rechnungstyp.Kleinunternehmer;
 
         if (EntwurfRechnung.SteuerModusZumZeitpunkt == Rechnungstyp.Kleinunternehmer)
         {
