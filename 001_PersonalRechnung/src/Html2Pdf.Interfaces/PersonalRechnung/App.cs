@@ -168,6 +168,7 @@ public class App : Application
             var eigeneDatenStorage = _serviceProvider.GetRequiredService<EigeneDatenStorageService>();
 
             AppLanguages.ApplyUiCulture(eigeneDatenStorage.ReadSavedUiSprache());
+            Styles.OfType<Semi.Avalonia.SemiTheme>().FirstOrDefault()?.Locale = new System.Globalization.CultureInfo(System.Globalization.CultureInfo.CurrentUICulture.Name == AppLanguages.English ? "en-US" : "de-DE");
         }
         catch (Exception ex)
         {
