@@ -65,6 +65,7 @@ public sealed class DocumentsTests : IDisposable
             Positionen =
             [
                 new Position { Bezeichnung = "Beratung", Menge = 2, Einheit = "Std", EinzelNetto = 100m, Steuersatz = SteuerKategorie.Normal },
+                new Position { Bezeichnung = "Fachbuch", Menge = 1, Einheit = "Stk", EinzelNetto = 50m, Steuersatz = SteuerKategorie.Ermaessigt },
             ],
         };
         return await new RechnungService(_db, new RechnungsSaldoService(_db)).CreateAsync(rechnung);
@@ -104,8 +105,9 @@ public sealed class DocumentsTests : IDisposable
         var xml = await File.ReadAllTextAsync(pfad);
         Assert.All(new En16931StructuralValidationService().ValidateEn16931(xml), c => Assert.True(c.IsValid, c.Message));
         foreach (var erwartet in new[] { rechnung.Rechnungsnummer, "Musterfirma GmbH", "Beispiel AG", "DE02120300000000202051",
-                     "<ram:TaxBasisTotalAmount>200.00</ram:TaxBasisTotalAmount>", "<ram:GrandTotalAmount>238.00</ram:GrandTotalAmount>" })
+                     "<ram:TaxBasisTotalAmount>250.00</ram:TaxBasisTotalAmount>", "<ram:GrandTotalAmount>291.50</ram:GrandTotalAmount>" })
             Assert.Contains(erwartet, xml);
+        Assert.Matches(@"<ram:CategoryCode>S</ram:CategoryCode>\s*<ram:RateApplicablePercent>7.00</ram:RateApplicablePercent>", xml);
     }
 
     [Fact]

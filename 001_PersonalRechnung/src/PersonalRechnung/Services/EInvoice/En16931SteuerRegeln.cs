@@ -20,7 +20,7 @@ public static class En16931SteuerRegeln
 
         return kategorie switch
         {
-            SteuerKategorie.Standard => new En16931SteuerZuordnung(TaxCategoryCodes.S, prozentsatz, false),
+            SteuerKategorie.Standard or SteuerKategorie.Ermaessigt => new En16931SteuerZuordnung(TaxCategoryCodes.S, prozentsatz, false),
             SteuerKategorie.Steuerfrei => new En16931SteuerZuordnung(TaxCategoryCodes.O, prozentsatz, false),
             _ => new En16931SteuerZuordnung(TaxCategoryCodes.O, prozentsatz, false)
         };
