@@ -104,7 +104,7 @@ public sealed class TemplatesTests : IDisposable
         Assert.Equal(eigene.Id, (await _bibliothek.GetAusgewaehlteAsync(DocumentKind.Rechnung, TaxRegime.Regelbesteuerung))?.Id);
     }
 
-    private static FlatDocumentData Rechnungsfelder()
+    private static FlatDocumentData Rechnungsfelder(string? logo = null)
     {
         var rechnung = new Rechnung
         {
@@ -116,15 +116,18 @@ public sealed class TemplatesTests : IDisposable
         {
             Bezeichnung = "Beratung Datenschutz", Menge = 3, Einheit = "Std", EinzelNetto = 80m,
         });
-        return RechnungFieldFlattener.Flatten(rechnung, new EigeneDaten { IstKleinunternehmer = false });
+        return RechnungFieldFlattener.Flatten(rechnung, new EigeneDaten { IstKleinunternehmer = false, LogoPfad = logo });
     }
 
     [Fact]
     public async Task Rechnung_UeberGewaehlteVorlage_PdfMitNummerUndPosition()
     {
         await SeedAsync();
+        var logo = Path.Combine(_ordner, "logo.png");
+        await File.WriteAllBytesAsync(logo, Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="));
         var word = await new WordDokumentRenderService(_bibliothek, new SystemProcess())
-            .RenderAsync(DocumentKind.Rechnung, TaxRegime.Regelbesteuerung, Rechnungsfelder());
+            .RenderAsync(DocumentKind.Rechnung, TaxRegime.Regelbesteuerung, Rechnungsfelder(logo));
 
         Assert.True(word.Success, word.ErrorMessage);
         using var pdf = PdfDocument.Open(word.PdfBytes!);
@@ -132,6 +135,7 @@ public sealed class TemplatesTests : IDisposable
         Assert.Contains("R-2026-0042", text);
         Assert.Contains("Beratung Datenschutz", text);
         Assert.DoesNotContain("TableStart", text);
+        Assert.NotEmpty(pdf.GetPages().SelectMany(p => p.GetImages()));
     }
 
     private sealed class DefekterProzess : IExternalProcess

@@ -8,6 +8,10 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PersonalRechnung.Printing.DocumentFields;
+using SkiaSharp;
+using A = DocumentFormat.OpenXml.Drawing;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
 
 namespace PersonalRechnung.Printing;
 
@@ -39,7 +43,9 @@ public static class WordVorlagenFueller
             foreach (var wurzel in wurzeln)
             {
                 FuellePositionen(wurzel, daten);
-                FuelleFelder(wurzel, name => Wert(daten.Fields, name));
+                var teil = ((OpenXmlPartRootElement)wurzel).OpenXmlPart!;
+                FuelleFelder(wurzel, name => Wert(daten.Fields, name),
+                    new Lazy<Run?>(() => LogoLauf(teil, daten.Fields.GetValueOrDefault(DocumentFieldKeys.Logo))));
             }
         }
         return stream.ToArray();
@@ -99,14 +105,14 @@ public static class WordVorlagenFueller
     }
 
     /// <summary>Setzt die Werte aller Felder und Platzhalter unterhalb von <paramref name="element"/> ein.</summary>
-    private static void FuelleFelder(OpenXmlElement element, Func<string, string?> wertFuer)
+    private static void FuelleFelder(OpenXmlElement element, Func<string, string?> wertFuer, Lazy<Run?>? logo = null)
     {
         // Einfache Felder: <w:fldSimple w:instr="MERGEFIELD Name">
         foreach (var feld in element.Descendants<SimpleField>().ToList())
         {
             if (FeldName(feld.Instruction?.Value) is not { } name) continue;
             var format = feld.Descendants<RunProperties>().FirstOrDefault();
-            feld.InsertBeforeSelf(NeuerLauf(format, wertFuer(name)));
+            feld.InsertBeforeSelf(LaufFuer(name, format, wertFuer, logo));
             feld.Remove();
         }
 
@@ -146,7 +152,7 @@ public static class WordVorlagenFueller
 
             if (FeldName(code.ToString()) is { } name)
             {
-                laeufe[i].InsertBeforeSelf(NeuerLauf(format ?? laeufe[i].RunProperties, wertFuer(name)));
+                laeufe[i].InsertBeforeSelf(LaufFuer(name, format ?? laeufe[i].RunProperties, wertFuer, logo));
                 for (var k = i; k <= ende; k++) laeufe[k].Remove();
             }
             i = ende;
@@ -159,6 +165,36 @@ public static class WordVorlagenFueller
             text.Text = PlaceholderSyntax.Muster.Replace(text.Text, m => wertFuer(m.Groups["name"].Value) ?? string.Empty);
             text.Space = SpaceProcessingModeValues.Preserve;
         }
+    }
+
+    /// <summary>Das Logo-Feld wird zum Bild, sofern eines da ist; jedes andere Feld zu seinem Text.</summary>
+    private static Run LaufFuer(string name, RunProperties? format, Func<string, string?> wertFuer, Lazy<Run?>? logo) =>
+        string.Equals(name, DocumentFieldKeys.Logo, StringComparison.OrdinalIgnoreCase) && logo?.Value is { } bild
+            ? (Run)bild.CloneNode(true)
+            : NeuerLauf(format, wertFuer(name));
+
+    /// <summary>Die Logodatei als Bild in <paramref name="teil"/>, höchstens 4 × 2 cm; <c>null</c> ohne lesbares Bild.</summary>
+    private static Run? LogoLauf(OpenXmlPart teil, string? pfad)
+    {
+        using var codec = File.Exists(pfad) ? SKCodec.Create(pfad) : null;
+        if (codec is null) return null;
+
+        var bildTeil = teil.AddNewPart<ImagePart>("image/" + codec.EncodedFormat.ToString().ToLowerInvariant(), null);
+        using (var datei = File.OpenRead(pfad!)) bildTeil.FeedData(datei);
+        var faktor = Math.Min(1440000.0 / codec.Info.Width, 720000.0 / codec.Info.Height); // EMU je Pixel
+        long breite = (long)(codec.Info.Width * faktor), hoehe = (long)(codec.Info.Height * faktor);
+        var id = teil.RootElement!.Descendants<DW.DocProperties>().Select(d => d.Id?.Value ?? 0U).DefaultIfEmpty().Max() + 1;
+
+        return new Run(new Drawing(new DW.Inline(
+            new DW.Extent { Cx = breite, Cy = hoehe },
+            new DW.DocProperties { Id = id, Name = "Logo" },
+            new A.Graphic(new A.GraphicData(new PIC.Picture(
+                new PIC.NonVisualPictureProperties(new PIC.NonVisualDrawingProperties { Id = 0U, Name = Path.GetFileName(pfad) },
+                                                   new PIC.NonVisualPictureDrawingProperties()),
+                new PIC.BlipFill(new A.Blip { Embed = teil.GetIdOfPart(bildTeil) }, new A.Stretch(new A.FillRectangle())),
+                new PIC.ShapeProperties(new A.Transform2D(new A.Offset { X = 0L, Y = 0L }, new A.Extents { Cx = breite, Cy = hoehe }),
+                                        new A.PresetGeometry { Preset = A.ShapeTypeValues.Rectangle })))
+            { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" }))));
     }
 
     private static Run NeuerLauf(RunProperties? format, string? wert)
@@ -175,7 +211,7 @@ public static class WordVorlagenFueller
         return lauf;
     }
 
-    /// <summary>Feldwert; die Tabellenmarken und das Logo (ein Dateipfad) bleiben leer.</summary>
+    /// <summary>Feldwert; die Tabellenmarken und das Logo (ein Dateipfad, als Bild eingesetzt) bleiben leer.</summary>
     private static string? Wert(IReadOnlyDictionary<string, string> werte, string name)
     {
         if (name.StartsWith("TableStart:", StringComparison.OrdinalIgnoreCase)
