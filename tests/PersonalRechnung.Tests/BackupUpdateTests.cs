@@ -47,7 +47,7 @@ public sealed class BackupUpdateTests : IDisposable
     private void LegeKundeMitRechnungAn()
     {
         using var db = Db();
-        var kunde = new Kunde { Kundennummer = "K-1", Name = "Müller GmbH" };
+        var kunde = new Kunde { Kundennummer = "K-1", Name = "Müller GmbH", Kontakte = [new Kontakt { Vorname = "Anna", Nachname = "Müller" }] };
         var rechnung = new Rechnung
         {
             Rechnungsnummer = "R-2026-1", Datum = new DateOnly(2026, 3, 1), Kunde = kunde, Kundenname = kunde.Name,
@@ -60,6 +60,8 @@ public sealed class BackupUpdateTests : IDisposable
         rechnung.SummeBrutto = rechnung.Brutto;
         rechnung.SteuerAufschluesselungJson = Steueraufschluesselung.Serialisiere(Steueraufschluesselung.Berechne(rechnung));
         db.Add(rechnung);
+        db.SaveChanges();
+        kunde.Ansprechpartner = kunde.Kontakte[0]; // Kunde und Kontakt verweisen aufeinander
         db.SaveChanges();
     }
 
@@ -82,7 +84,9 @@ public sealed class BackupUpdateTests : IDisposable
 
         using (var db = Db())
         {
-            Assert.Equal("Müller GmbH", (await db.Kunden.SingleAsync()).Name);
+            var kunde = await db.Kunden.Include(k => k.Ansprechpartner).SingleAsync();
+            Assert.Equal("Müller GmbH", kunde.Name);
+            Assert.Equal("Anna", kunde.Ansprechpartner?.Vorname);
             var rechnung = await db.Rechnungen.Include(r => r.Positionen).SingleAsync();
             Assert.Equal("Beratung", Assert.Single(rechnung.Positionen).Bezeichnung);
             Assert.Equal(11900, rechnung.SummeBrutto.Cents);

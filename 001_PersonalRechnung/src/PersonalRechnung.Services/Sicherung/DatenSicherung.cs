@@ -142,6 +142,8 @@ public sealed class DatenSicherungService : IDatenSicherungService
 
     private static async Task LeereAsync(RechnungDbContext db, CancellationToken ct)
     {
+        // Kunden verweisen auf ihren Ansprechpartner, Kontakte auf ihren Kunden: den Verweis der Kunden zuerst lösen.
+        await db.Kunden.ExecuteUpdateAsync(s => s.SetProperty(k => k.AnsprechpartnerId, (Guid?)null), ct);
         await db.DokumentArtefakte.ExecuteDeleteAsync(ct);
         await db.ZahlungsZuordnungen.ExecuteDeleteAsync(ct);
         await db.Positionen.ExecuteDeleteAsync(ct);
@@ -163,8 +165,15 @@ public sealed class DatenSicherungService : IDatenSicherungService
         await SpeichereAsync(db, dokument.RechnungsNummern, ct);
         await SpeichereAsync(db, dokument.DokumentVorlagen, ct);
         await SpeichereAsync(db, dokument.Konten, ct);
+        // Kunden zuerst ohne Ansprechpartner; der Verweis wird gesetzt, sobald die Kontakte stehen.
+        var ansprechpartner = dokument.Kunden.Select(k => (Kunde: k, Id: k.AnsprechpartnerId)).ToList();
+        dokument.Kunden.ForEach(k => k.AnsprechpartnerId = null);
         await SpeichereAsync(db, dokument.Kunden, ct);
         await SpeichereAsync(db, dokument.Kontakte, ct);
+        foreach (var (kunde, id) in ansprechpartner)
+            db.Attach(kunde).Entity.AnsprechpartnerId = id;
+        await db.SaveChangesAsync(ct);
+        db.ChangeTracker.Clear();
         await SpeichereAsync(db, dokument.Artikel, ct);
         await SpeichereAsync(db, dokument.Rechnungen, ct);
         await SpeichereAsync(db, dokument.NummernReservierungen, ct);
