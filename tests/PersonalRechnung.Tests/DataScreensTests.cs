@@ -126,6 +126,7 @@ public sealed class DataScreensTests : IDisposable, ILogSink
     {
         var erste = await OffeneRechnungAsync("Alpha GmbH", 100m, Heute);
         var zweite = await OffeneRechnungAsync("Beta AG", 50m, Heute);
+        var dritte = await OffeneRechnungAsync("Gamma KG", 80m, Heute);
 
         // Konto über die Kontenseite und ihren Editor.
         var konten = Get<KontenViewModel>();
@@ -134,6 +135,13 @@ public sealed class DataScreensTests : IDisposable, ILogSink
         await konten.KontoEditor.SaveCommand.ExecuteAsync(null);
         await WarteBis(() => konten.Konten.Any(k => k.Bezeichnung == "Girokonto"));
         var konto = konten.Konten.Single();
+        // Das eben angelegte Konto in derselben Seite bearbeiten und noch einmal speichern.
+        konten.KontoBearbeitenCommand.Execute(null);
+        var editor = konten.KontoEditor!;
+        editor.Konto.Bezeichnung = "Girokonto Hausbank";
+        await editor.SaveCommand.ExecuteAsync(null);
+        Assert.Null(editor.ErrorMessage);
+        await WarteBis(() => konten.Konten.Any(k => k.Bezeichnung == "Girokonto Hausbank"));
 
         // Zahlung erfassen und der ersten Rechnung zuordnen.
         var erfassen = Get<PaymentCaptureViewModel>();
@@ -164,6 +172,22 @@ public sealed class DataScreensTests : IDisposable, ILogSink
         Assert.Null(zuordnen.ErrorMessage);
         Assert.Equal(RechnungsStatus.Bezahlt, (await Get<IRechnungService>().GetByIdAsync(zweite.Id))!.Status);
         Assert.Empty(await Get<IRechnungService>().GetNichtZugeordneteZahlungenAsync());
+
+        // Korrekturmodus: die Zahlung der ersten Rechnung wird storniert und der dritten zugeordnet; die erste ist wieder offen, nichts bezahlt.
+        using (var db = Get<RechnungDbContext>())
+            erfassen.KorrekturZahlungIdText = (await db.ZahlungsZuordnungen.SingleAsync(z => z.RechnungId == erste.Id)).ZahlungId.ToString();
+        erfassen.Korrekturmodus = true;
+        erfassen.Zahlungsbetrag = dritte.SummeBrutto;
+        erfassen.Absender = "Gamma KG";
+        erfassen.RechnungsnummerSuchtext = dritte.Rechnungsnummer;
+        await erfassen.SearchCandidatesCommand.ExecuteAsync(null);
+        erfassen.KandidatRechnungen.Single(k => k.Rechnung.Id == dritte.Id).IsSelected = true;
+        await erfassen.SaveCommand.ExecuteAsync(null);
+        Assert.Null(erfassen.ErrorMessage);
+        Assert.Equal(RechnungsStatus.Bezahlt, (await Get<IRechnungService>().GetByIdAsync(dritte.Id))!.Status);
+        var storniert = (await Get<IRechnungService>().GetByIdAsync(erste.Id))!;
+        Assert.Equal(RechnungsStatus.Offen, storniert.Status);
+        Assert.True(storniert.SummeBezahlt.IsZero);
         Assert.Empty(_bindungsFehler);
     }
 }

@@ -66,6 +66,7 @@ public sealed class KontoService : IKontoService
         konto.EnsureErlaubteZahlungsarten();
         _db.Konten.Add(konto);
         await _db.SaveChangesAsync(ct);
+        _db.Entry(konto).State = EntityState.Detached; // der Editor speichert später eine Kopie mit demselben Schlüssel
         return konto;
     }
 
@@ -74,6 +75,7 @@ public sealed class KontoService : IKontoService
         konto.EnsureErlaubteZahlungsarten();
         _db.Konten.Update(konto);
         await _db.SaveChangesAsync(ct);
+        _db.Entry(konto).State = EntityState.Detached;
         return konto;
     }
 

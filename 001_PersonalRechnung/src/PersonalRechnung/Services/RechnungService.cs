@@ -908,7 +908,10 @@ public class RechnungService : IRechnungService
                 .Where(x => rechnungsIds.Contains(x.Id)).ToListAsync(ct);
             foreach (var r in rechnungen)
             {
+                // Die entfernten Zuordnungen stehen bis zum Speichern noch in der Navigation.
+                r.ZahlungsZuordnungen.RemoveAll(zahlung.Zuordnungen.Contains);
                 r.Status = BerechneStatus(r);
+                r.SummeBezahlt = _saldoService.GetBereitsBezahlt(r);
                 r.UpdatedAt = DateTime.UtcNow;
             }
         }
