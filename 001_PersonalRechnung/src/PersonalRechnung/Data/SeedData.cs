@@ -68,7 +68,7 @@ public static class SeedData
     {
         var artikelFaker = new Faker<Artikel>()
             .RuleFor(a => a.Id, f => Guid.NewGuid())
-            .RuleFor(a => a.Nummer, (f, a) => "A" + a.Id.ToString("N")[..5].ToUpperInvariant())
+            .RuleFor(a => a.Nummer, (f, a) => "A" + f.IndexFaker.ToString("X5"))
             .RuleFor(a => a.Bezeichnung, f => f.Commerce.ProductName())
             .RuleFor(a => a.Einheit, f => f.PickRandom("Stück", "kg", "h", "m"))
             .RuleFor(a => a.Standardpreis, f => GenerateMoney())
