@@ -147,14 +147,18 @@ public sealed class DataScreensTests : IDisposable, ILogSink
         var erfassen = Get<PaymentCaptureViewModel>();
         await WarteBis(() => erfassen.SelectedKonto is not null && !erfassen.IsBusy);
         Assert.IsType<Views.Editoren.PaymentCaptureView>(Zeige(erfassen));
-        erfassen.Zahlungsbetrag = erste.SummeBrutto;
-        erfassen.Absender = "Alpha GmbH";
-        erfassen.RechnungsnummerSuchtext = erste.Rechnungsnummer;
-        await erfassen.SearchCandidatesCommand.ExecuteAsync(null);
-        erfassen.KandidatRechnungen.Single(k => k.Rechnung.Id == erste.Id).IsSelected = true;
-        await erfassen.SaveCommand.ExecuteAsync(null);
-        Assert.Null(erfassen.ErrorMessage);
-        Assert.Equal(RechnungsStatus.Bezahlt, (await Get<IRechnungService>().GetByIdAsync(erste.Id))!.Status);
+        async Task ErfasseFuerAsync(Rechnung rechnung, string absender)
+        {
+            erfassen.Zahlungsbetrag = rechnung.SummeBrutto;
+            erfassen.Absender = absender;
+            erfassen.RechnungsnummerSuchtext = rechnung.Rechnungsnummer;
+            await erfassen.SearchCandidatesCommand.ExecuteAsync(null);
+            erfassen.KandidatRechnungen.Single(k => k.Rechnung.Id == rechnung.Id).IsSelected = true;
+            await erfassen.SaveCommand.ExecuteAsync(null);
+            Assert.Null(erfassen.ErrorMessage);
+            Assert.Equal(RechnungsStatus.Bezahlt, (await Get<IRechnungService>().GetByIdAsync(rechnung.Id))!.Status);
+        }
+        await ErfasseFuerAsync(erste, "Alpha GmbH");
 
         // Eine Buchung ohne Zuordnung (wie aus dem Kontoauszug) wird auf der Zuordnungsseite der zweiten Rechnung zugeordnet.
         using (var db = Get<RechnungDbContext>())
@@ -177,14 +181,7 @@ public sealed class DataScreensTests : IDisposable, ILogSink
         using (var db = Get<RechnungDbContext>())
             erfassen.KorrekturZahlungIdText = (await db.ZahlungsZuordnungen.SingleAsync(z => z.RechnungId == erste.Id)).ZahlungId.ToString();
         erfassen.Korrekturmodus = true;
-        erfassen.Zahlungsbetrag = dritte.SummeBrutto;
-        erfassen.Absender = "Gamma KG";
-        erfassen.RechnungsnummerSuchtext = dritte.Rechnungsnummer;
-        await erfassen.SearchCandidatesCommand.ExecuteAsync(null);
-        erfassen.KandidatRechnungen.Single(k => k.Rechnung.Id == dritte.Id).IsSelected = true;
-        await erfassen.SaveCommand.ExecuteAsync(null);
-        Assert.Null(erfassen.ErrorMessage);
-        Assert.Equal(RechnungsStatus.Bezahlt, (await Get<IRechnungService>().GetByIdAsync(dritte.Id))!.Status);
+        await ErfasseFuerAsync(dritte, "Gamma KG");
         var storniert = (await Get<IRechnungService>().GetByIdAsync(erste.Id))!;
         Assert.Equal(RechnungsStatus.Offen, storniert.Status);
         Assert.True(storniert.SummeBezahlt.IsZero);
