@@ -99,7 +99,7 @@ public sealed class BackupUpdateTests : IDisposable
     {
         LegeKundeMitRechnungAn();
         var datei = Path.Combine(_ordner, "fremd.json");
-        await File.WriteAllTextAsync(datei, """{"Format":"Etwas anderes","Kunden":[]}""");
+        await File.WriteAllTextAsync(datei, """{"Kunden":[]}""");
 
         await Assert.ThrowsAsync<InvalidDataException>(() => _sp.GetRequiredService<IDatenSicherungService>().ImportiereAsync(datei));
 

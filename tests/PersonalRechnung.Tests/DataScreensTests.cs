@@ -98,6 +98,9 @@ public sealed class DataScreensTests : IDisposable, ILogSink
     public async Task Mahnwesen_listet_die_ueberfaellige_Rechnung_und_erstellt_Mahnung_und_PDF()
     {
         var rechnung = await OffeneRechnungAsync("Gamma KG", 100m, Heute.AddDays(-30));
+        var eigeneDaten = await Get<EigeneDatenStorageService>().LoadAsync();
+        eigeneDaten.MahnPolicy.GetStufe(Mahnstufe.Zahlungserinnerung).Gebuehr = 2.5m; // in Eigene Daten gespeichert
+        await Get<EigeneDatenStorageService>().SaveAsync(eigeneDaten);
 
         var vm = Get<MahnwesenViewModel>();
         await WarteBis(() => !vm.IsBusy && vm.Mahnfaelle.Count > 0);
@@ -106,6 +109,7 @@ public sealed class DataScreensTests : IDisposable, ILogSink
         Assert.Equal(rechnung.Rechnungsnummer, fall.Rechnungsnummer);
         Assert.Equal(30, fall.TageUeberfaellig);
         Assert.Same(fall, vm.SelectedMahnfall);
+        Assert.Equal(Money.FromDecimal(2.5m), fall.Mahngebuehr);
 
         await vm.MahnungPdfErstellenCommand.ExecuteAsync(null);
         Assert.True(File.Exists(vm.LastGeneratedPdfPath), vm.ErrorMessage);
@@ -118,6 +122,7 @@ public sealed class DataScreensTests : IDisposable, ILogSink
         var mahnung = await db.Mahnungen.SingleAsync();
         Assert.Equal(rechnung.Id, mahnung.RechnungId);
         Assert.Equal(fall.NaechsteMahnstufe, mahnung.Stufe);
+        Assert.Equal(Money.FromDecimal(2.5m), mahnung.Gebuehr);
         Assert.Empty(_bindungsFehler);
     }
 

@@ -3,12 +3,14 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using PersonalRechnung.Core;
 using PersonalRechnung.Core.Models;
 using PersonalRechnung.Core.Models.ValueObjects;
 using PersonalRechnung.Data;
+using PersonalRechnung.Localization;
 using PersonalRechnung.Services;
 using PersonalRechnung.Services.Features;
 using PersonalRechnung.ViewModels;
@@ -188,6 +190,9 @@ public sealed class InvoiceScreensTests : IDisposable
                 Warte(() => true);
                 Thread.Sleep(200);
                 Dispatcher.UIThread.RunJobs();
+                if (ansicht is InvoiceDisplayView) // offene Rechnung: offener Betrag sichtbar
+                    Assert.Contains(ansicht.GetVisualDescendants().OfType<TextBlock>(),
+                        t => t.Text == AppText.Get("Ui_InvoiceView_OpenAmount") && t.IsEffectivelyVisible);
                 fenster.Close();
             }
         }

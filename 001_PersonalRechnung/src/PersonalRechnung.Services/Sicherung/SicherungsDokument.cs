@@ -14,7 +14,9 @@ public sealed class SicherungsDokument
     /// <summary>Aktuelle Formatversion. Andere Versionen werden beim Lesen abgewiesen.</summary>
     public const int AktuelleFormatVersion = 1;
 
+    [System.Text.Json.Serialization.JsonRequired]
     public string Format { get; set; } = FormatKennung;
+    [System.Text.Json.Serialization.JsonRequired]
     public int FormatVersion { get; set; } = AktuelleFormatVersion;
 
     /// <summary>Versionskennung der erstellenden Anwendung (Informationszweck).</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Design;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -43,7 +44,9 @@ public sealed class RechnungDbContextFactory : IDesignTimeDbContextFactory<Rechn
         // Der Summen-Wächter prüft bei jedem SaveChanges die Rechnungssummen.
         optionsBuilder.AddInterceptors(new SummenWaechter());
 
-        var eigeneDaten = new Core.Models.EigeneDaten { RechnungsJahr = DateTime.Now.Year };
+        // Jeder Kontext erhält seine eigene Kopie der gespeicherten Unternehmensdaten (Mahnwesen u. a.).
+        var eigeneDaten = Task.Run(() => new EigeneDatenStorageService().LoadAsync()).GetAwaiter().GetResult();
+        eigeneDaten.RechnungsJahr = DateTime.Now.Year;
         return new RechnungDbContext(optionsBuilder.Options, eigeneDaten);
     }
 
