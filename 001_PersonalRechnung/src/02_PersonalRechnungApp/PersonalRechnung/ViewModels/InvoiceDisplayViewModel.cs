@@ -184,10 +184,9 @@ public partial class InvoiceDisplayViewModel : ViewModelBase
 
     partial void OnSelectedRechnungChanged(Rechnung? value)
     {
-        if (value is null)
-            return;
+        if (value is not null)
+            Rechnungsnummer = value.Rechnungsnummer ?? string.Empty;
 
-        Rechnungsnummer = value.Rechnungsnummer ?? string.Empty;
         BuildSteuergruppen();
 
         OnPropertyChanged(nameof(IsKleinunternehmer));
