@@ -31,6 +31,7 @@ public partial class KontoEditViewModel : ViewModelBase, IEditorMitDirtyGuard
     private bool isBusy;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasErrors))]
     private string? errorMessage;
 
     public bool HasErrors => !string.IsNullOrWhiteSpace(ErrorMessage);
@@ -121,6 +122,7 @@ public partial class KontoEditViewModel : ViewModelBase, IEditorMitDirtyGuard
     {
         if (!IsDirty)
             IsDirty = true;
+        SaveCommand.NotifyCanExecuteChanged();
     }
 
     public bool IstUeberweisungErlaubt
