@@ -99,19 +99,23 @@ public sealed class DokumentArtefaktService : IDokumentArtefaktService
         if (typ.HasValue)
             query = query.Where(a => a.Typ == typ.Value);
 
+        if (string.IsNullOrWhiteSpace(begriff))
+            return await query
+                .OrderByDescending(a => a.ErstelltAm)
+                .Take(System.Math.Max(1, max))
+                .ToListAsync(ct)
+                .ConfigureAwait(false);
+
         var liste = await query
             .OrderByDescending(a => a.ErstelltAm)
-            .Take(System.Math.Max(1, max))
             .ToListAsync(ct)
             .ConfigureAwait(false);
-
-        if (string.IsNullOrWhiteSpace(begriff))
-            return liste;
 
         var suche = begriff.Trim();
         return liste.Where(a =>
                 a.Belegnummer.Contains(suche, System.StringComparison.OrdinalIgnoreCase)
                 || (a.Kundenname?.Contains(suche, System.StringComparison.OrdinalIgnoreCase) ?? false))
+            .Take(System.Math.Max(1, max))
             .ToList();
     }
 
