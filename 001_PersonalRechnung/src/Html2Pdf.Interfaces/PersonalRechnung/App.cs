@@ -143,8 +143,9 @@ public class App : Application
                 _dbUpgradeFehler = null;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Trace.WriteLine("[Start] Anwendungsstart fehlgeschlagen: " + ex);
             try
             {
                 _splash?.Close();
@@ -454,6 +455,8 @@ public class App : Application
         }
         catch (Exception ex)
         {
+            _dbUpgradeFehler = ex.Message;
+            System.Diagnostics.Trace.WriteLine("[dbInit] Datenbank-Vorbereitung fehlgeschlagen: " + ex);
         }
     }
 
