@@ -133,7 +133,8 @@ public sealed class MahnService : IMahnService
             var mahngebuehr = stufeEinstellung.Gebuehr;
 
             var isB2B = IsB2B(rechnung);
-            decimal verzugszinsProzent = settings.BerechneVerzugszinsProzent(isB2B);
+            decimal verzugszinsProzent = (isB2B ? settings.VerzugszinsHandelProzent : settings.VerzugszinsVerbraucherProzent)
+                ?? settings.GesetzlicherVerzugszinsProzent(isB2B) - settings.BasiszinsProzent + basiszinsProzent;
             var verzugszins = CalculateVerzugszins(offenerBetrag, verzugszinsProzent, tageUeberfaellig);
 
             mahnungsnummern.TryGetValue((rechnung.Id, naechsteStufe), out var anzahlBisherigerMahnungen);
