@@ -26,6 +26,8 @@ namespace PersonalRechnung.Migrations
                 nullable: false,
                 defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
 
+            migrationBuilder.Sql("UPDATE [ZahlungsZuordnungen] SET [Id] = NEWID()");
+
             migrationBuilder.AddColumn<Guid>(
                 name: "MahnungId",
                 table: "ZahlungsZuordnungen",
