@@ -47,17 +47,17 @@ namespace PersonalRechnung.Converters {
                                    .Trim();
 
                     // Versuche zuerst kulturabhängiges Parsing
-                    if (decimal.TryParse(trimmed, NumberStyles.Number, cultureInfo, out var d)) {
+                    if (decimal.TryParse(trimmed, NumberStyles.Number & ~NumberStyles.AllowThousands, cultureInfo, out var d)) {
                         return Money.FromDecimal(d);
                     }
 
                     // Fallback: deutsche Parsing-Regeln
-                    if (decimal.TryParse(trimmed, NumberStyles.Number, DefaultCulture, out d)) {
+                    if (decimal.TryParse(trimmed, NumberStyles.Number & ~NumberStyles.AllowThousands, DefaultCulture, out d)) {
                         return Money.FromDecimal(d);
                     }
 
                     // Letzter Fallback: invariant (Punkt als Dezimaltrennzeichen)
-                    if (decimal.TryParse(trimmed, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) {
+                    if (decimal.TryParse(trimmed, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d)) {
                         return Money.FromDecimal(d);
                     }
 
