@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using PersonalRechnung.Core;
@@ -78,6 +79,11 @@ public sealed class RechnungDbContext : DbContext
             value => SerializeErlaubteZahlungsarten(value),
             value => DeserializeErlaubteZahlungsarten(value));
 
+        ValueComparer<HashSet<Zahlungsart>> zahlungsartenComparer = new(
+            (a, b) => a == null ? b == null : b != null && a.SetEquals(b),
+            value => value == null ? 0 : value.Aggregate(0, (hash, item) => hash ^ item.GetHashCode()),
+            value => value == null ? null! : new HashSet<Zahlungsart>(value));
+
         modelBuilder.Entity<Rechnung>()
             .HasIndex(r => r.Rechnungsnummer)
             .IsUnique();
@@ -130,7 +136,7 @@ public sealed class RechnungDbContext : DbContext
 
         modelBuilder.Entity<Konto>()
             .Property(konto => konto.ErlaubteZahlungsarten)
-            .HasConversion(zahlungsartenConverter);
+            .HasConversion(zahlungsartenConverter, zahlungsartenComparer);
 
         modelBuilder.Entity<Konto>()
             .HasIndex(konto => konto.Bezeichnung);
