@@ -55,7 +55,8 @@ public static class WordVorlagenFueller
     private static void FuellePositionen(OpenXmlElement wurzel, FlatDocumentData daten)
     {
         foreach (var startZeile in wurzel.Descendants<TableRow>()
-                     .Where(z => Enthaelt(z, DocumentFieldKeys.PositionTableStart)).ToList())
+                     .Where(z => Enthaelt(z, DocumentFieldKeys.PositionTableStart)
+                                 && !z.Descendants<TableRow>().Any(innen => Enthaelt(innen, DocumentFieldKeys.PositionTableStart))).ToList())
         {
             var bereich = new List<TableRow> { startZeile };
             if (!Enthaelt(startZeile, DocumentFieldKeys.PositionTableEnd))
@@ -159,11 +160,19 @@ public static class WordVorlagenFueller
         }
 
         // Von Hand geschriebene Platzhalter: <<Name>>
-        foreach (var text in element.Descendants<Text>())
+        foreach (var text in element.Descendants<Text>().ToList())
         {
             if (!text.Text.Contains("<<", StringComparison.Ordinal)) continue;
-            text.Text = PlaceholderSyntax.Muster.Replace(text.Text, m => wertFuer(m.Groups["name"].Value) ?? string.Empty);
+            var zeilen = PlaceholderSyntax.Muster.Replace(text.Text, m => wertFuer(m.Groups["name"].Value) ?? string.Empty)
+                .Replace("\r\n", "\n").Split('\n');
+            text.Text = zeilen[0];
             text.Space = SpaceProcessingModeValues.Preserve;
+            OpenXmlElement letztes = text;
+            for (var i = 1; i < zeilen.Length; i++)
+            {
+                letztes = letztes.InsertAfterSelf(new Break());
+                letztes = letztes.InsertAfterSelf(new Text(zeilen[i]) { Space = SpaceProcessingModeValues.Preserve });
+            }
         }
     }
 
