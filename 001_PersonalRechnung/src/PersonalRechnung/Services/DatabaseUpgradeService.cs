@@ -647,7 +647,7 @@ public sealed class DatabaseUpgradeService
             {
                 kommando.CommandText = istSqlite
                     ? "SELECT name, type, \"notnull\", dflt_value FROM pragma_table_info('" + tabelle.Replace("'", "''") + "')"
-                    : "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE, COLUMN_DEFAULT FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @tabelle";
+                    : "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE, COLUMN_DEFAULT, NUMERIC_PRECISION, NUMERIC_SCALE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @tabelle";
                 if (!istSqlite)
                     FügeParameter(kommando, "@tabelle", tabelle);
                 await using var leser = await kommando.ExecuteReaderAsync(ct);
@@ -715,6 +715,9 @@ public sealed class DatabaseUpgradeService
     private static string BaueSqlServerTyp(DbDataReader leser)
     {
         string typ = leser.IsDBNull(1) ? string.Empty : leser.GetString(1);
+        if ((string.Equals(typ, "decimal", StringComparison.OrdinalIgnoreCase) || string.Equals(typ, "numeric", StringComparison.OrdinalIgnoreCase))
+            && !leser.IsDBNull(5) && !leser.IsDBNull(6))
+            return $"{typ}({Convert.ToInt32(leser.GetValue(5))},{Convert.ToInt32(leser.GetValue(6))})";
         if (leser.IsDBNull(2))
             return typ;
         int laenge = Convert.ToInt32(leser.GetValue(2));
@@ -750,6 +753,8 @@ public sealed class DatabaseUpgradeService
             foreach (var index in tabelle.Indexes.Where(i => i.IsUnique && i.Filter != null && i.Name != null && i.Columns.Count == 1))
             {
                 if (schema.HatIndex(index.Name!) && FilterPasst(index.Filter, schema.FilterVon(index.Name!)))
+                    continue;
+                if (!schema.HatSpalte(tabelle.Name, index.Columns[0].Name))
                     continue;
 
                 string spalteSql = sql.DelimitIdentifier(index.Columns[0].Name);
