@@ -21,7 +21,7 @@ public static class En16931SteuerRegeln
         return kategorie switch
         {
             SteuerKategorie.Standard or SteuerKategorie.Ermaessigt => new En16931SteuerZuordnung(TaxCategoryCodes.S, prozentsatz, false),
-            SteuerKategorie.Steuerfrei => new En16931SteuerZuordnung(TaxCategoryCodes.O, prozentsatz, false),
+            SteuerKategorie.Steuerfrei => new En16931SteuerZuordnung(TaxCategoryCodes.E, prozentsatz, false),
             _ => new En16931SteuerZuordnung(TaxCategoryCodes.O, prozentsatz, false)
         };
     }
