@@ -66,7 +66,7 @@ public enum ZUGFeRDVersion
 public enum Profile
 {
     Basic,
-    EN16931,
+    Comfort,
 }
 
 /// <summary>Syntax of the written document.</summary>

@@ -167,7 +167,7 @@ public sealed class InvoiceDescriptor
     /// <summary>
     /// CII (D16B, as restricted by Factur-X 1.0 / ZUGFeRD 2.3) in schema element order. Optional fields
     /// that the Basic profile does not carry (item description, payment means text)
-    /// are written only for EN16931; the document name and the bank name are kept but not written.
+    /// are written only for Comfort (EN16931); the document name and the bank name are kept but not written.
     /// </summary>
     private sealed class CiiWriter(InvoiceDescriptor d, Profile profile)
     {
@@ -176,7 +176,7 @@ public sealed class InvoiceDescriptor
         private const string Udt = "urn:un:unece:uncefact:data:standard:UnqualifiedDataType:100";
         private const string Qdt = "urn:un:unece:uncefact:data:standard:QualifiedDataType:100";
         private XmlWriter w = null!;
-        private bool Full => profile == Profile.EN16931;
+        private bool Full => profile == Profile.Comfort;
 
         public void Write(Stream stream, InvoiceFormatOptions options)
         {

@@ -210,7 +210,7 @@ namespace PersonalRechnung.Services
                 descriptor.Save(
                     stream,
                     ZUGFeRDVersion.Version23,
-                    Profile.Basic,
+                    Profile.Comfort,
                     ZUGFeRDFormats.CII,
                     null);
                 await stream.FlushAsync(ct);
@@ -411,7 +411,7 @@ namespace PersonalRechnung.Services
             if (Enum.TryParse<CountryCodes>(value, true, out var result))
                 return result;
 
-            return CountryCodes.DE;
+            return null;
         }
     }
 }
