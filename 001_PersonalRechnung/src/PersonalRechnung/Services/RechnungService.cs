@@ -6,6 +6,7 @@ using PersonalRechnung.Localization;
 using PersonalRechnung.Models;
 using PersonalRechnung.Services.Gridify;
 using Gridify;
+using System.Text.RegularExpressions;
 
 namespace PersonalRechnung.Services;
 
@@ -75,7 +76,7 @@ public class RechnungService : IRechnungService
     {
         var filter = string.IsNullOrWhiteSpace(options.SearchText)
             ? string.Empty
-            : $"rechnungsnummer=*{options.SearchText}|kundenname=*{options.SearchText}|referenz=*{options.SearchText}";
+            : $"rechnungsnummer=*{EscapeGridify(options.SearchText)}|kundenname=*{EscapeGridify(options.SearchText)}|referenz=*{EscapeGridify(options.SearchText)}";
 
         var orderBy = string.IsNullOrWhiteSpace(options.SortBy)
             ? "datum"
@@ -85,6 +86,9 @@ public class RechnungService : IRechnungService
 
         return new GridifyQuery { Filter = filter, OrderBy = orderBy };
     }
+
+    private static string EscapeGridify(string value) =>
+        Regex.Replace(value, @"([(),|\\]|/i)", @"\$1");
 
     public Task<Rechnung?> GetByIdAsync(Guid id, CancellationToken ct = default) =>
         _db.Rechnungen
@@ -577,7 +581,7 @@ public class RechnungService : IRechnungService
             .OrderBy(m => (int)m.Stufe))
         {
             var bezahlt = rechnung.ZahlungsZuordnungen
-                .Where(z => z.MahnungId == mahnung.Id)
+                .Where(z => z.MahnungId == mahnung.Id && ZuordnungGehoertZu(z.MahnPostenArt, MahnNebenforderungArt.Mahngebuehr))
                 .Aggregate(new Money(0), (sum, z) => sum + z.Betrag);
             var offen = mahnung.Gebuehr.Value - bezahlt;
             if (offen.Cents > 0)
@@ -926,12 +930,15 @@ public class RechnungService : IRechnungService
     {
         if (request == null) throw new ArgumentNullException(nameof(request));
 
+        var neueZahlung = request.NeueZahlung
+            ?? throw new InvalidOperationException(AppText.Get("Zahlung_Error_NeueZahlungFehlt"));
+
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
+
         // 1. Alte Zahlung stornieren
         await ZahlungStornierenAsync(request.ZahlungId, request.Grund, ct);
 
         // 2. Neue Korrektur-Zahlung verteilen
-        var neueZahlung = request.NeueZahlung
-            ?? throw new InvalidOperationException(AppText.Get("Zahlung_Error_NeueZahlungFehlt"));
 
         // Bezug in der Notiz vermerken
         var vorhandeneNotiz = neueZahlung.Notiz;
@@ -939,7 +946,9 @@ public class RechnungService : IRechnungService
             ? $"Korrektur zu Zahlung {request.ZahlungId}"
             : $"{vorhandeneNotiz}\nKorrektur zu Zahlung {request.ZahlungId}";
 
-        return await AddZahlungVerteiltAsync(neueZahlung, ct);
+        var ergebnis = await AddZahlungVerteiltAsync(neueZahlung, ct);
+        await tx.CommitAsync(ct);
+        return ergebnis;
     }
 
     /// <summary>
