@@ -87,6 +87,10 @@ public class RechnungsNummerService
             catch (DbUpdateException ex) when (attempt < maxAttempts)
             {
                 lastException = ex;
+                foreach (var entry in ex.Entries)
+                {
+                    entry.State = EntityState.Detached;
+                }
                 await Task.Delay(200 * attempt, ct);
             }
             catch (SqlException sqlEx) when ((sqlEx.Number == 1205 || sqlEx.Number == -2) && attempt < maxAttempts) // Deadlock/Timeout
