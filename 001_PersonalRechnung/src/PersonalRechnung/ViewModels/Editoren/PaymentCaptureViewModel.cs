@@ -223,7 +223,7 @@ public partial class PaymentCaptureViewModel : ViewModelBase
 
         _suppressCandidateSelectionSync = false;
 
-        RebuildZuordnungenFromSelection();
+        UpdateSummariesAndValidation();
         SelectedKandidat = selectedInvoiceId.HasValue
             ? KandidatRechnungen.FirstOrDefault(x => x.Rechnung.Id == selectedInvoiceId.Value)
             : KandidatRechnungen.FirstOrDefault();
@@ -856,7 +856,7 @@ public partial class PaymentCaptureViewModel : ViewModelBase
 
     partial void OnZahlungsbetragChanged(Money value)
     {
-        UpdateSummariesAndValidation();
+        RebuildZuordnungenFromSelection();
         SearchCandidatesAsync().FireAndForget();
     }
 
