@@ -817,6 +817,7 @@ public partial class RechnungCreateViewModel : ViewModelBase
             return;
         }
 
+        var vorherigerStatus = EntwurfRechnung.Status;
         IsBusy = true;
 
         try
@@ -860,6 +861,7 @@ public partial class RechnungCreateViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
+            EntwurfRechnung.Status = vorherigerStatus;
             ErrorMessage = ex.Message;
         }
         finally
