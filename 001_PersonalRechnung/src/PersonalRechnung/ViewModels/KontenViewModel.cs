@@ -19,6 +19,7 @@ public partial class KontenViewModel : ViewModelBase
     private readonly IKontoService _kontoService;
     private readonly SemaphoreSlim _serviceCallGate = new(1, 1);
     private bool _suppressSelectedKontoChanged;
+    private int _bewegungenLoadVersion;
 
     [ObservableProperty]
     private ObservableCollection<Konto> konten = new();
@@ -92,6 +93,7 @@ public partial class KontenViewModel : ViewModelBase
 
     private async Task LoadBewegungenAsync(CancellationToken ct = default)
     {
+        var version = ++_bewegungenLoadVersion;
         Bewegungen.Clear();
         OnPropertyChanged(nameof(AktuellerKontostand));
 
@@ -110,6 +112,9 @@ public partial class KontenViewModel : ViewModelBase
             {
                 _serviceCallGate.Release();
             }
+
+            if (version != _bewegungenLoadVersion)
+                return;
 
             var saldo = new Money(0);
 
