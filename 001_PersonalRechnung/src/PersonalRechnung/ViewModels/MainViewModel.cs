@@ -41,6 +41,7 @@ namespace PersonalRechnung.ViewModels
         private bool isMenuHorizontal;
 
         private NavMenuItem? _lastNavigationItem;
+        private bool _auswahlWirdZurueckgesetzt;
         private NavMenuItem? _updateMenuItem;
         private readonly IKontoService _kontoService;
         private readonly IFeatureGate _featureGate;
@@ -366,7 +367,7 @@ namespace PersonalRechnung.ViewModels
 
         partial void OnSelectedItemChanged(object? value)
         {
-            if (value is NavMenuItem item)
+            if (value is NavMenuItem item && !_auswahlWirdZurueckgesetzt)
             {
                 _ = ActivateMenuItemAsync(item);
             }
@@ -424,7 +425,15 @@ namespace PersonalRechnung.ViewModels
             if (!await VersucheAktuellenEditorZuVerlassenAsync())
             {
                 // Menü-Auswahl auf den vorher aktiven Eintrag zurücksetzen.
-                SelectedItem = _lastNavigationItem;
+                _auswahlWirdZurueckgesetzt = true;
+                try
+                {
+                    SelectedItem = _lastNavigationItem;
+                }
+                finally
+                {
+                    _auswahlWirdZurueckgesetzt = false;
+                }
                 return;
             }
 
