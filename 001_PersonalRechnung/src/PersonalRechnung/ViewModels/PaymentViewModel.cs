@@ -180,6 +180,10 @@ public sealed partial class PaymentViewModel : ViewModelBase
     {
         if (_currentIndex < 0 || _currentIndex >= _nichtZugeordnete.Count)
         {
+            PassendeRechnungen = new ObservableCollection<PassendeRechnungSelectionItem>();
+            Zahlung = new Zahlung { Datum = DateOnly.FromDateTime(DateTime.Today), Zahlungsart = Zahlungsart.Ueberweisung };
+            AfterZahlungSet();
+            ZuordnungCommand.NotifyCanExecuteChanged();
             UpdateNavigationFlags();
             return;
         }
