@@ -68,7 +68,7 @@ namespace PersonalRechnung
                 {
                     new FilePickerFileType(PersonalRechnung.Localization.AppText.Get("LogoPicker_FileType_Images"))
                     {
-                        Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.bmp", "*.svg" }
+                        Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.bmp" }
                     }
                 }
             };
