@@ -405,6 +405,7 @@ public sealed class StammdatenUebernahmeService
 
     private static int Vollstaendigkeit(Adresse adresse)
     {
+        if (adresse is null) return 0;
         int punkte = 0;
         if (!string.IsNullOrWhiteSpace(adresse.Strasse)) punkte++;
         if (!string.IsNullOrWhiteSpace(adresse.Hausnummer)) punkte++;
