@@ -38,6 +38,7 @@ public partial class RechnungenView : UserControl
         if (!viewModel.IstSortierbar(propertyName))
             return;
 
+        e.Handled = true;
         viewModel.SortiereNach(propertyName);
     }
 }

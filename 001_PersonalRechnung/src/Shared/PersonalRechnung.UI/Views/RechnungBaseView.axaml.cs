@@ -49,6 +49,7 @@ public partial class RechnungBaseView : UserControl
             return;
         }
 
+        e.Handled = true;
         vm.SortiereNach(sortierspalte);
     }
 }
