@@ -174,7 +174,7 @@ public partial class RechnungBaseViewModel : ViewModelBase
             _alleRechnungen = RechnungenSortierung.Sortiere(_alleRechnungenStandard, _sortSpalte, _sortAbsteigend);
             PagerViewModel.TotalCount = _alleRechnungen.Count;
 
-            if (PagerViewModel.PageNumber > PagerViewModel.TotalPages)
+            if (PagerViewModel.PageNumber > Math.Max(1, PagerViewModel.TotalPages))
             {
                 PagerViewModel.PageNumber = Math.Max(1, PagerViewModel.TotalPages);
             }
