@@ -56,7 +56,14 @@ public sealed partial class Position : ObservableObject
     public int SteuersatzWert
     {
         get => (int)Math.Round(SteuersatzProzent, MidpointRounding.AwayFromZero);
-        set => Steuersatz = (value == 0) ? SteuerKategorie.Null : SteuerKategorie.Normal;
+        set => Steuersatz = KategorieFuer(value);
+    }
+
+    private static SteuerKategorie KategorieFuer(int wert)
+    {
+        foreach (var kategorie in Enum.GetValues<SteuerKategorie>())
+            if ((int)Math.Round(kategorie.GetProzentsatz(), MidpointRounding.AwayFromZero) == wert) return kategorie;
+        return (wert == 0) ? SteuerKategorie.Null : SteuerKategorie.Normal;
     }
 
     [NotMapped]
