@@ -130,7 +130,7 @@ public sealed class LayoutState : IDisposable
 
     public LayoutState(string? titel = null, string? autor = null, string? creator = null)
     {
-        Document = new PdfDocument(PdfConformanceLevel.Pdf_A2B);
+        Document = new PdfDocument(PdfConformanceLevel.Pdf_A3B);
         Document.ZugferdConformanceLevel = ZugferdConformanceLevel.Extended;
         Document.ZugferdVersion = ZugferdVersion.Factur_X;
 
