@@ -318,8 +318,12 @@ public sealed class InvoiceLayout
         else
         {
             decimal steuersatz = rechnung.Positionen.FirstOrDefault()?.SteuersatzProzent ?? 0;
+            bool einheitlicherSteuersatz = rechnung.Positionen.All(p => p.SteuersatzProzent == steuersatz);
             Row("Netto:", Euro(rechnung.Netto), false);
-            Row("Umsatzsteuer (" + steuersatz.ToString("N0", De) + " %):", Euro(rechnung.Steuer), false);
+            Row(einheitlicherSteuersatz
+                    ? "Umsatzsteuer (" + steuersatz.ToString("N0", De) + " %):"
+                    : "Umsatzsteuer:",
+                Euro(rechnung.Steuer), false);
             Row("Brutto:", Euro(rechnung.Brutto), true);
         }
         Row("Bereits bezahlt:", Euro(rechnung.BezahlterBetrag), false);
