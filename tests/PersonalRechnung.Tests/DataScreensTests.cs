@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PersonalRechnung.Core;
 using PersonalRechnung.Core.Models;
 using PersonalRechnung.Data;
+using PersonalRechnung.Models;
 using PersonalRechnung.Services;
 using PersonalRechnung.ViewModels;
 using PersonalRechnung.ViewModels.Editoren;
@@ -181,10 +182,18 @@ public sealed class DataScreensTests : IDisposable, ILogSink
         Assert.Null(zuordnen.ErrorMessage);
         Assert.Equal(RechnungsStatus.Bezahlt, (await Get<IRechnungService>().GetByIdAsync(zweite.Id))!.Status);
         Assert.Empty(await Get<IRechnungService>().GetNichtZugeordneteZahlungenAsync());
+        // Die eben zugeordnete Buchung bleibt nicht im Formular und kann kein zweites Mal gebucht werden.
+        Assert.False(zuordnen.ZuordnungCommand.CanExecute(null));
 
         // Korrekturmodus: die Zahlung der ersten Rechnung wird storniert und der dritten zugeordnet; die erste ist wieder offen, nichts bezahlt.
+        Guid ersteZahlungId;
         using (var db = Get<RechnungDbContext>())
-            erfassen.KorrekturZahlungIdText = (await db.ZahlungsZuordnungen.SingleAsync(z => z.RechnungId == erste.Id)).ZahlungId.ToString();
+            ersteZahlungId = (await db.ZahlungsZuordnungen.SingleAsync(z => z.RechnungId == erste.Id)).ZahlungId;
+        // Eine Korrektur, deren neue Zahlung abgewiesen wird, lässt die alte Zahlung zugeordnet.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Get<IRechnungService>().ZahlungKorrigierenAsync(
+            new ZahlungKorrekturRequest { ZahlungId = ersteZahlungId }));
+        Assert.Equal(RechnungsStatus.Bezahlt, (await Get<IRechnungService>().GetByIdAsync(erste.Id))!.Status);
+        erfassen.KorrekturZahlungIdText = ersteZahlungId.ToString();
         erfassen.Korrekturmodus = true;
         await ErfasseFuerAsync(dritte, "Gamma KG");
         var storniert = (await Get<IRechnungService>().GetByIdAsync(erste.Id))!;

@@ -66,6 +66,7 @@ public sealed class DocumentsTests : IDisposable
             [
                 new Position { Bezeichnung = "Beratung", Menge = 2, Einheit = "Std", EinzelNetto = 100m, Steuersatz = SteuerKategorie.Normal },
                 new Position { Bezeichnung = "Fachbuch", Menge = 1, Einheit = "Stk", EinzelNetto = 50m, Steuersatz = SteuerKategorie.Ermaessigt },
+                new Position { Bezeichnung = "Porto", Menge = 1, Einheit = "Stk", EinzelNetto = 5m, Steuersatz = SteuerKategorie.Steuerfrei },
             ],
         };
         return await new RechnungService(_db, new RechnungsSaldoService(_db)).CreateAsync(rechnung);
@@ -105,7 +106,8 @@ public sealed class DocumentsTests : IDisposable
         var xml = await File.ReadAllTextAsync(pfad);
         Assert.All(new En16931StructuralValidationService().ValidateEn16931(xml), c => Assert.True(c.IsValid, c.Message));
         foreach (var erwartet in new[] { rechnung.Rechnungsnummer, "Musterfirma GmbH", "Beispiel AG", "DE02120300000000202051",
-                     "<ram:TaxBasisTotalAmount>250.00</ram:TaxBasisTotalAmount>", "<ram:GrandTotalAmount>291.50</ram:GrandTotalAmount>" })
+                     "<ram:TaxBasisTotalAmount>255.00</ram:TaxBasisTotalAmount>", "<ram:GrandTotalAmount>296.50</ram:GrandTotalAmount>",
+                     "<ram:ID>urn:cen.eu:en16931:2017</ram:ID>", "<ram:CategoryCode>E</ram:CategoryCode>" })
             Assert.Contains(erwartet, xml);
         Assert.Matches(@"<ram:CategoryCode>S</ram:CategoryCode>\s*<ram:RateApplicablePercent>7.00</ram:RateApplicablePercent>", xml);
     }
