@@ -74,9 +74,12 @@ public class RechnungService : IRechnungService
 
     private GridifyQuery BuildGridifyQuery(QueryOptions options)
     {
+        string suche = string.IsNullOrWhiteSpace(options.SearchText)
+            ? string.Empty
+            : Regex.Replace(options.SearchText, @"([(),|\\]|\/i)", @"\$1");
         var filter = string.IsNullOrWhiteSpace(options.SearchText)
             ? string.Empty
-            : $"rechnungsnummer=*{EscapeGridify(options.SearchText)}|kundenname=*{EscapeGridify(options.SearchText)}|referenz=*{EscapeGridify(options.SearchText)}";
+            : $"rechnungsnummer=*{suche}|kundenname=*{suche}|referenz=*{suche}";
 
         var orderBy = string.IsNullOrWhiteSpace(options.SortBy)
             ? "datum"
@@ -86,9 +89,6 @@ public class RechnungService : IRechnungService
 
         return new GridifyQuery { Filter = filter, OrderBy = orderBy };
     }
-
-    private static string EscapeGridify(string value) =>
-        Regex.Replace(value, @"([(),|\\]|/i)", @"\$1");
 
     public Task<Rechnung?> GetByIdAsync(Guid id, CancellationToken ct = default) =>
         _db.Rechnungen

@@ -183,7 +183,6 @@ public sealed partial class PaymentViewModel : ViewModelBase
             PassendeRechnungen = new ObservableCollection<PassendeRechnungSelectionItem>();
             Zahlung = new Zahlung { Datum = DateOnly.FromDateTime(DateTime.Today), Zahlungsart = Zahlungsart.Ueberweisung };
             AfterZahlungSet();
-            ZuordnungCommand.NotifyCanExecuteChanged();
             UpdateNavigationFlags();
             return;
         }
