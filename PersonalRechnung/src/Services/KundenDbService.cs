@@ -134,7 +134,7 @@ public class KundenDbService : IKundenService
         return await _db.Rechnungen.CountAsync(r => r.KundeId == kundeId, ct);
     }
 
-    public async Task<Kunde?> GetKundeByIdAsync(int id)
+    public async Task<Kunde?> GetKundeByIdAsync(Guid id)
     {
         return await _db.Kunden.FindAsync(id);
     }

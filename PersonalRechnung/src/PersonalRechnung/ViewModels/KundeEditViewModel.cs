@@ -110,9 +110,15 @@ public partial class KundeEditViewModel : ViewModelBase, IEditorMitDirtyGuard
                 Kundennummer = kunde.Kundennummer,
                 Name = kunde.Name,
                 Steuerangaben = kunde.Steuerangaben,
-                Postadresse = kunde.Postadresse,
-                Lieferadresse = kunde.Lieferadresse,
-                Bankverbindung = kunde.Bankverbindung,
+                Postadresse = KopiereAdresse(kunde.Postadresse),
+                Lieferadresse = kunde.Lieferadresse is null ? null : KopiereAdresse(kunde.Lieferadresse),
+                Bankverbindung = kunde.Bankverbindung is null ? null : new Bankverbindung
+                {
+                    Bank = kunde.Bankverbindung.Bank,
+                    Kontoinhaber = kunde.Bankverbindung.Kontoinhaber,
+                    Iban = kunde.Bankverbindung.Iban,
+                    Bic = kunde.Bankverbindung.Bic,
+                },
                 AnsprechpartnerId = kunde.AnsprechpartnerId,
                 Ansprechpartner = kunde.Ansprechpartner,
                 Kontaktangaben = kunde.Kontaktangaben,
@@ -154,6 +160,15 @@ public partial class KundeEditViewModel : ViewModelBase, IEditorMitDirtyGuard
             _ = AutoFuelleKundennummerAsync();
         }
     }
+
+    private static Adresse KopiereAdresse(Adresse quelle) => new()
+    {
+        Strasse = quelle.Strasse,
+        Hausnummer = quelle.Hausnummer,
+        Plz = quelle.Plz,
+        Ort = quelle.Ort,
+        Land = quelle.Land,
+    };
 
     partial void OnKundeChanged(Kunde value)
     {
